@@ -1,0 +1,4 @@
+internal interface IRunnable
+{
+	void Run();
+}

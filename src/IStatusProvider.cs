@@ -1,0 +1,8 @@
+internal interface IStatusProvider
+{
+	bool IsReady();
+
+	object GetStatus();
+
+	void Reset();
+}

@@ -1,0 +1,4 @@
+public sealed class ReservedType {
+    public ReservedType() {
+    }
+}
