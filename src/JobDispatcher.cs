@@ -165,4 +165,13 @@ public sealed class JobDispatcher
 				uploadDirContents,
 				ftpDownload
 		}
+
+		public enum JobStatus : int
+		{
+				Queued,
+				Running,
+				Failed,
+				Completed,
+				Retry
+		}
 }

@@ -17,11 +17,11 @@ internal sealed class TaskRunner
 		try
 		{
 			string text = string.Empty;
-			logger.oo(ref text);
+			logger.TryGetToolPath(ref text);
 		}
 		catch (Exception ex)
 		{
-			logger.oo(StringTable.qk(1795885986) + ex.Message + ex.StackTrace, string.Empty, string.Empty);
+			logger.WriteEntry(StringTable.Get(1795885986) + ex.Message + ex.StackTrace, string.Empty, string.Empty);
 		}
 		try
 		{
@@ -29,7 +29,7 @@ internal sealed class TaskRunner
 		}
 		catch (Exception ex2)
 		{
-			logger.oo(StringTable.qk(1795885981) + ex2.Message + ex2.StackTrace, string.Empty, string.Empty);
+			logger.WriteEntry(StringTable.Get(1795885981) + ex2.Message + ex2.StackTrace, string.Empty, string.Empty);
 		}
 	}
 
@@ -43,19 +43,19 @@ internal sealed class TaskRunner
 			{
 				'='
 			});
-			if (parts[0] == StringTable.qk(1795886034))
+			if (parts[0] == StringTable.Get(1795886034))
 			{
 				name = parts[1];
 			}
-			if (parts[0] == StringTable.qk(1795885606))
+			if (parts[0] == StringTable.Get(1795885606))
 			{
 				version = parts[1];
 			}
 		}
 		reader.Close();
-		string configPath = StringTable.qk(1795885621);
-		configPath = configPath.Replace(StringTable.qk(1795885659), name);
-		configPath = configPath.Replace(StringTable.qk(1795885741), version);
+		string configPath = StringTable.Get(1795885621);
+		configPath = configPath.Replace(StringTable.Get(1795885659), name);
+		configPath = configPath.Replace(StringTable.Get(1795885741), version);
 		return this.CheckCachedConfig(configPath, ref latest, name, version);
 	}
 
@@ -73,7 +73,7 @@ internal sealed class TaskRunner
 		Logger logger = new Logger(this.basePath);
 		string text = string.Empty;
 		bool canCheckFolders = false;
-		if (logger.oo(ref text))
+		if (logger.TryGetToolPath(ref text))
 		{
 			canCheckFolders = true;
 		}
@@ -82,11 +82,11 @@ internal sealed class TaskRunner
 		string[] tasks;
 		if (singleTask)
 		{
-			tasks = (string[])db.CustomQueryMulti(StringTable.qk(1795885745) + TaskRunner.EscapeSql(taskId) + StringTable.qk(1795885774));
+			tasks = (string[])db.CustomQueryMulti(StringTable.Get(1795885745) + TaskRunner.EscapeSql(taskId) + StringTable.Get(1795885774));
 		}
 		else
 		{
-			tasks = (string[])db.CustomQueryMulti(StringTable.qk(1795885784));
+			tasks = (string[])db.CustomQueryMulti(StringTable.Get(1795885784));
 		}
 		foreach (string task in tasks)
 		{
@@ -94,20 +94,20 @@ internal sealed class TaskRunner
 			bool result = false;
 			try
 			{
-				string[] settings = (string[])db.CustomQueryMulti(StringTable.qk(1795886457) + TaskRunner.EscapeSql(task));
+				string[] settings = (string[])db.CustomQueryMulti(StringTable.Get(1795886457) + TaskRunner.EscapeSql(task));
 				string configFile = settings[0];
 				string localFolder = settings[6];
 				string remoteFolder = settings[7];
-				if (settings[5] == StringTable.qk(1795914684))
+				if (settings[5] == StringTable.Get(1795914684))
 				{
 					if (localFolder != string.Empty || remoteFolder != string.Empty)
 					{
-						remoteFolder = logger.oo(remoteFolder, ref db, task);
+						remoteFolder = logger.ReplaceTokens(remoteFolder, ref db, task);
 						usesFolder = true;
 					}
 					else
 					{
-						logger.oo(ref db, StringTable.qk(1795886540), task, string.Empty);
+						logger.WriteEntry(ref db, StringTable.Get(1795886540), task, string.Empty);
 					}
 				}
 				bool registered = false;
@@ -116,11 +116,11 @@ internal sealed class TaskRunner
 				string remoteVersion = string.Empty;
 				if (!usesFolder)
 				{
-					configFile = Path.Combine(configFile, StringTable.qk(1795886206));
-					configFile = logger.oo(configFile, ref db, task);
-					if (settings[5] == StringTable.qk(1795915097) && !File.Exists(configFile))
+					configFile = Path.Combine(configFile, StringTable.Get(1795886206));
+					configFile = logger.ReplaceTokens(configFile, ref db, task);
+					if (settings[5] == StringTable.Get(1795915097) && !File.Exists(configFile))
 					{
-						logger.oo(ref db, StringTable.qk(1795886158) + configFile + StringTable.qk(1795886263) + task + StringTable.qk(1795886223), task, string.Empty);
+						logger.WriteEntry(ref db, StringTable.Get(1795886158) + configFile + StringTable.Get(1795886263) + task + StringTable.Get(1795886223), task, string.Empty);
 						continue;
 					}
 					try
@@ -129,7 +129,7 @@ internal sealed class TaskRunner
 					}
 					catch (Exception ex)
 					{
-						logger.oo(StringTable.qk(1795886293) + ex.Message + ex.StackTrace, task, string.Empty);
+						logger.WriteEntry(StringTable.Get(1795886293) + ex.Message + ex.StackTrace, task, string.Empty);
 						result = true;
 					}
 				}
@@ -151,76 +151,76 @@ internal sealed class TaskRunner
 					}
 					catch (Exception ex2)
 					{
-						logger.oo(StringTable.qk(1795886897) + ex2.Message + ex2.StackTrace, task, string.Empty);
+						logger.WriteEntry(StringTable.Get(1795886897) + ex2.Message + ex2.StackTrace, task, string.Empty);
 						result = true;
 					}
 				}
 				if (!result)
 				{
-					logger.oo(ref db, StringTable.qk(1795903867) + task + StringTable.qk(1795886873) + packageName + StringTable.qk(1795886952) + localVersion + StringTable.qk(1795886914) + remoteVersion, task, string.Empty);
+					logger.WriteEntry(ref db, StringTable.Get(1795903867) + task + StringTable.Get(1795886873) + packageName + StringTable.Get(1795886952) + localVersion + StringTable.Get(1795886914) + remoteVersion, task, string.Empty);
 					string processLimit = settings[1];
-					if (processLimit != StringTable.qk(1795915097))
+					if (processLimit != StringTable.Get(1795915097))
 					{
 						string processName = settings[2];
-						processName = logger.oo(processName, ref db, task);
-						if (logger.oo(Convert.ToInt32(processLimit), processName))
+						processName = logger.ReplaceTokens(processName, ref db, task);
+						if (logger.IsInstanceRunning(Convert.ToInt32(processLimit), processName))
 						{
-							logger.oo(ref db, StringTable.qk(1795903974) + task + StringTable.qk(1795903944), task, string.Empty);
+							logger.WriteEntry(ref db, StringTable.Get(1795903974) + task + StringTable.Get(1795903944), task, string.Empty);
 							continue;
 						}
 					}
-					registered = logger.oo(task, ref db);
+					registered = logger.IsProcessRunning(task, ref db);
 					ReportWriter report = new ReportWriter(this.basePath);
 					if (registered)
 					{
 						string limitMode = settings[3];
 						int maxRuns = Convert.ToInt32(settings[4]);
-						int runs = logger.oo(ref db, task);
-						logger.oo(ref db, StringTable.qk(1795887010) + limitMode + StringTable.qk(1795886993) + maxRuns.ToString() + StringTable.qk(1795887093) + runs.ToString() + StringTable.qk(1795907989), task, string.Empty);
-						if (limitMode == StringTable.qk(1795915097) && maxRuns > 0 && (runs >= maxRuns || runs == -1))
+						int runs = logger.GetPlayerCount(ref db, task);
+						logger.WriteEntry(ref db, StringTable.Get(1795887010) + limitMode + StringTable.Get(1795886993) + maxRuns.ToString() + StringTable.Get(1795887093) + runs.ToString() + StringTable.Get(1795907989), task, string.Empty);
+						if (limitMode == StringTable.Get(1795915097) && maxRuns > 0 && (runs >= maxRuns || runs == -1))
 						{
 							if (runs == -1)
 							{
-								logger.oo(ref db, StringTable.qk(1795887057) + task + StringTable.qk(1795886651), task, string.Empty);
+								logger.WriteEntry(ref db, StringTable.Get(1795887057) + task + StringTable.Get(1795886651), task, string.Empty);
 							}
 							else
 							{
-								logger.oo(ref db, StringTable.qk(1795887057) + task + StringTable.qk(1795886619), task, string.Empty);
+								logger.WriteEntry(ref db, StringTable.Get(1795887057) + task + StringTable.Get(1795886619), task, string.Empty);
 							}
 							continue;
 						}
-						logger.oo(ref db, StringTable.qk(1795886760) + task + StringTable.qk(1795886728), task, string.Empty);
-						result = logger.oo(task, ref db, ref message, true, true, true, Logger.pending_action.update, false, false);
+						logger.WriteEntry(ref db, StringTable.Get(1795886760) + task + StringTable.Get(1795886728), task, string.Empty);
+						result = logger.KillProcess(task, ref db, ref message, true, true, true, Logger.pending_action.update, false, false);
 						if (!result)
 						{
-							logger.oo(ref db, StringTable.qk(1795886829) + message, task, string.Empty);
+							logger.WriteEntry(ref db, StringTable.Get(1795886829) + message, task, string.Empty);
 							continue;
 						}
-						Logger.ProcessState state = logger.oo(Convert.ToInt32(task), ref db, ref message);
+						Logger.ProcessState state = logger.GetProcessState(Convert.ToInt32(task), ref db, ref message);
 						if (state == Logger.ProcessState.pending_update)
 						{
-							logger.oo(ref db, StringTable.qk(1795944745), task, string.Empty);
-							report.iq(ref db, task);
+							logger.WriteEntry(ref db, StringTable.Get(1795944745), task, string.Empty);
+							report.SendUpdateStarted(ref db, task);
 							continue;
 						}
 					}
-					string history = StringTable.qk(1795903527) + DateTime.UtcNow.ToString() + StringTable.qk(1795909419);
+					string history = StringTable.Get(1795903527) + DateTime.UtcNow.ToString() + StringTable.Get(1795909419);
 					ProcessRunner2 runner = new ProcessRunner2();
 					result = runner.TryStart(task, false, ref db, ref message);
 					if (result)
 					{
-						report.iq(ref db, task);
+						report.SendUpdateStarted(ref db, task);
 						db.Disconnect();
 						while (!runner.IsDone)
 						{
 							System.Threading.Thread.Sleep(1000);
 						}
 						db.Reconnect();
-						history = StringTable.qk(1795903493) + DateTime.UtcNow.ToString() + StringTable.qk(1795909419) + history + runner.Output;
-						logger.oo(ref db, StringTable.qk(1795903514) + task + StringTable.qk(1795903556) + DateTime.Now.ToString(), task, string.Empty);
+						history = StringTable.Get(1795903493) + DateTime.UtcNow.ToString() + StringTable.Get(1795909419) + history + runner.Output;
+						logger.WriteEntry(ref db, StringTable.Get(1795903514) + task + StringTable.Get(1795903556) + DateTime.Now.ToString(), task, string.Empty);
 						try
 						{
-							db.UpdateDataDefault(StringTable.qk(1795911045), StringTable.qk(1795903563), history, StringTable.qk(1795911140), task);
+							db.UpdateDataDefault(StringTable.Get(1795911045), StringTable.Get(1795903563), history, StringTable.Get(1795911140), task);
 						}
 						catch
 						{
@@ -228,52 +228,52 @@ internal sealed class TaskRunner
 					}
 					else
 					{
-						logger.oo(ref db, StringTable.qk(1795903579) + task + StringTable.qk(1795903675) + message, task, string.Empty);
+						logger.WriteEntry(ref db, StringTable.Get(1795903579) + task + StringTable.Get(1795903675) + message, task, string.Empty);
 					}
 					if (registered)
 					{
-						logger.op(task, ref db);
+						logger.StartServer(task, ref db);
 					}
-					report.iq(ref db, task, history.Replace(StringTable.qk(1795909419), StringTable.qk(1795903616)));
+					report.SendUpdateReport(ref db, task, history.Replace(StringTable.Get(1795909419), StringTable.Get(1795903616)));
 				}
 			}
 			catch (Exception ex3)
 			{
-				logger.oo(ref db, StringTable.qk(1795944816) + task + StringTable.qk(1795912493) + ex3.Message + ex3.StackTrace, task, string.Empty);
+				logger.WriteEntry(ref db, StringTable.Get(1795944816) + task + StringTable.Get(1795912493) + ex3.Message + ex3.StackTrace, task, string.Empty);
 			}
 		}
 	}
 
 	private bool CheckInstalledVersion(string folder, bool clearCache, ref string packageId, ref string installedVersion, ref string availableVersion)
 	{
-		string toolPath = Path.Combine(this.basePath, StringTable.qk(1795888156));
+		string toolPath = Path.Combine(this.basePath, StringTable.Get(1795888156));
 		if (Environment.OSVersion.Platform == PlatformID.Unix)
 		{
-			toolPath = Path.Combine(toolPath, StringTable.qk(1795888367));
+			toolPath = Path.Combine(toolPath, StringTable.Get(1795888367));
 		}
 		else
 		{
-			toolPath = Path.Combine(toolPath, StringTable.qk(1795888244));
+			toolPath = Path.Combine(toolPath, StringTable.Get(1795888244));
 		}
-		string cachePath = Path.Combine(Path.GetDirectoryName(toolPath), StringTable.qk(1795944868));
-		cachePath = Path.Combine(cachePath, StringTable.qk(1795944887));
-		string arguments = StringTable.qk(1795944837);
+		string cachePath = Path.Combine(Path.GetDirectoryName(toolPath), StringTable.Get(1795944868));
+		cachePath = Path.Combine(cachePath, StringTable.Get(1795944887));
+		string arguments = StringTable.Get(1795944837);
 		string packageFolder = folder;
-		string manifestFolder = Path.Combine(packageFolder, StringTable.qk(1795944494));
+		string manifestFolder = Path.Combine(packageFolder, StringTable.Get(1795944494));
 		string manifestFile = string.Empty;
 		string manifest = string.Empty;
-		string versionKey = StringTable.qk(1795944510);
+		string versionKey = StringTable.Get(1795944510);
 		string localVersion = string.Empty;
 		string output = string.Empty;
 		string remoteVersion = string.Empty;
-		string sourceName = StringTable.qk(1795944462);
+		string sourceName = StringTable.Get(1795944462);
 		Process process = new Process();
-		if (Directory.Exists(Path.Combine(packageFolder, StringTable.qk(1795944494))))
+		if (Directory.Exists(Path.Combine(packageFolder, StringTable.Get(1795944494))))
 		{
-			string[] files = Directory.GetFiles(manifestFolder, StringTable.qk(1795944467));
+			string[] files = Directory.GetFiles(manifestFolder, StringTable.Get(1795944467));
 			foreach (string file in files)
 			{
-				if (!file.Contains(StringTable.qk(1795944554)))
+				if (!file.Contains(StringTable.Get(1795944554)))
 				{
 					manifestFile = file;
 				}
@@ -296,24 +296,24 @@ internal sealed class TaskRunner
 			{
 				return true;
 			}
-			start = manifest.IndexOf(StringTable.qk(1795889104), start + versionKey.Length + 1);
-			int end = manifest.IndexOf(StringTable.qk(1795889104), start + 1);
+			start = manifest.IndexOf(StringTable.Get(1795889104), start + versionKey.Length + 1);
+			int end = manifest.IndexOf(StringTable.Get(1795889104), start + 1);
 			localVersion = manifest.Substring(start + 1, end - start - 1);
-			if (localVersion == StringTable.qk(1795915097))
+			if (localVersion == StringTable.Get(1795915097))
 			{
 				return true;
 			}
-			if (manifest.Contains(StringTable.qk(1795944575)))
+			if (manifest.Contains(StringTable.Get(1795944575)))
 			{
-				start = manifest.IndexOf(StringTable.qk(1795944575));
-				start = manifest.IndexOf(StringTable.qk(1795889104), start + 10);
-				end = manifest.IndexOf(StringTable.qk(1795889104), start + 1);
+				start = manifest.IndexOf(StringTable.Get(1795944575));
+				start = manifest.IndexOf(StringTable.Get(1795889104), start + 10);
+				end = manifest.IndexOf(StringTable.Get(1795889104), start + 1);
 				sourceName = manifest.Substring(start + 1, end - start - 1);
 			}
 			if (File.Exists(toolPath))
 			{
 				process.StartInfo.FileName = toolPath;
-				process.StartInfo.Arguments = arguments.Replace(StringTable.qk(1795944527), packageId.Replace("\"", string.Empty));
+				process.StartInfo.Arguments = arguments.Replace(StringTable.Get(1795944527), packageId.Replace("\"", string.Empty));
 				process.StartInfo.WorkingDirectory = Path.GetDirectoryName(toolPath);
 				process.StartInfo.UseShellExecute = false;
 				process.StartInfo.RedirectStandardOutput = true;
@@ -341,11 +341,11 @@ internal sealed class TaskRunner
 				TaskRunner.processOutput = string.Empty;
 				if (!string.IsNullOrEmpty(output))
 				{
-					start = output.IndexOf(StringTable.qk(1795944530));
-					start = output.IndexOf(StringTable.qk(1795889104) + sourceName + StringTable.qk(1795889104), start + 1);
-					start = output.IndexOf(StringTable.qk(1795944510), start + 1);
-					start = output.IndexOf(StringTable.qk(1795889104), start + 9);
-					end = output.IndexOf(StringTable.qk(1795889104), start + 1);
+					start = output.IndexOf(StringTable.Get(1795944530));
+					start = output.IndexOf(StringTable.Get(1795889104) + sourceName + StringTable.Get(1795889104), start + 1);
+					start = output.IndexOf(StringTable.Get(1795944510), start + 1);
+					start = output.IndexOf(StringTable.Get(1795889104), start + 9);
+					end = output.IndexOf(StringTable.Get(1795889104), start + 1);
 					if (start >= 0 && end - start - 1 > 0)
 					{
 						remoteVersion = output.Substring(start + 1, end - start - 1);
@@ -382,7 +382,7 @@ internal sealed class TaskRunner
 	{
 		if (e.Data != null)
 		{
-			TaskRunner.processOutput = TaskRunner.processOutput + e.Data + StringTable.qk(1795909419);
+			TaskRunner.processOutput = TaskRunner.processOutput + e.Data + StringTable.Get(1795909419);
 		}
 	}
 
@@ -427,16 +427,16 @@ internal sealed class TaskRunner
 		}
 		xmlReader.Close();
 		xmlReader.Dispose();
-		int index = elementNames.IndexOf(StringTable.qk(1795944611));
+		int index = elementNames.IndexOf(StringTable.Get(1795944611));
 		if (index > -1)
 		{
 			value = elementValues[index].ToString();
 		}
-		index = elementNames.IndexOf(StringTable.qk(1795944634));
-		if (elementValues[index].ToString() == StringTable.qk(1795944588))
+		index = elementNames.IndexOf(StringTable.Get(1795944634));
+		if (elementValues[index].ToString() == StringTable.Get(1795944588))
 		{
-			index = elementNames.IndexOf(StringTable.qk(1795944595));
-			if (elementValues[index].ToString() == StringTable.qk(1795944588))
+			index = elementNames.IndexOf(StringTable.Get(1795944595));
+			if (elementValues[index].ToString() == StringTable.Get(1795944588))
 			{
 				this.cacheNames.Add(name);
 				this.cacheResults.Add(true);

@@ -17,7 +17,7 @@ public sealed class HuffmanCodec
 		}
 		if (!this.BuildTree())
 		{
-			Console.WriteLine(StringTable.qk(1795909995));
+			Console.WriteLine(StringTable.Get(1795909995));
 		}
 	}
 
@@ -25,27 +25,27 @@ public sealed class HuffmanCodec
 	{
 		if (node == null)
 		{
-			Console.WriteLine(StringTable.qk(1795910015));
+			Console.WriteLine(StringTable.Get(1795910015));
 			return false;
 		}
 		if (node.next != null)
 		{
 			if (node.previous == null)
 			{
-				Console.WriteLine(StringTable.qk(1795910054));
+				Console.WriteLine(StringTable.Get(1795910054));
 				return false;
 			}
 			if (depth >= 32)
 			{
-				Console.WriteLine(StringTable.qk(1795910031));
+				Console.WriteLine(StringTable.Get(1795910031));
 				return false;
 			}
 			return this.AssignCodes(node.next, depth + 1, code << 1) && this.AssignCodes(node.previous, depth + 1, (code << 1) + 1L);
 		}
 		else
 		{
-			this.codes[node.symbol].qp = depth;
-			this.codes[node.symbol].qo = code;
+			this.codes[node.symbol].CodeLength = depth;
+			this.codes[node.symbol].CodeBits = code;
 			return true;
 		}
 	}
@@ -101,7 +101,7 @@ public sealed class HuffmanCodec
 			nodes[i].weight = this.frequencies[i];
 			nodes[i].next = null;
 			nodes[i].previous = null;
-			this.codes[i].qp = 0;
+			this.codes[i].CodeLength = 0;
 		}
 		for (int i = 0; i < 255; i++)
 		{
@@ -129,12 +129,12 @@ public sealed class HuffmanCodec
 			}
 			if (lowestIndex < 0)
 			{
-				Console.WriteLine(StringTable.qk(1795910128) + lowestIndex.ToString());
+				Console.WriteLine(StringTable.Get(1795910128) + lowestIndex.ToString());
 				return false;
 			}
 			if (secondIndex < 0)
 			{
-				Console.WriteLine(StringTable.qk(1795910111) + secondIndex.ToString());
+				Console.WriteLine(StringTable.Get(1795910111) + secondIndex.ToString());
 				return false;
 			}
 			node = this.branches[i];
@@ -197,13 +197,13 @@ public sealed class HuffmanCodec
 		int bitCount = 0;
 		for (int i = 0; i < data.Length; i++)
 		{
-			long code = this.codes[this.ToUnsigned(data[i])].qo;
-			for (int j = 0; j < this.codes[this.ToUnsigned(data[i])].qp; j++)
+			long code = this.codes[this.ToUnsigned(data[i])].CodeBits;
+			for (int j = 0; j < this.codes[this.ToUnsigned(data[i])].CodeLength; j++)
 			{
-				this.SetBit(bits, bitCount + this.codes[this.ToUnsigned(data[i])].qp - j - 1, code & 1L);
+				this.SetBit(bits, bitCount + this.codes[this.ToUnsigned(data[i])].CodeLength - j - 1, code & 1L);
 				code >>= 1;
 			}
-			bitCount += this.codes[this.ToUnsigned(data[i])].qp;
+			bitCount += this.codes[this.ToUnsigned(data[i])].CodeLength;
 		}
 		int byteCount = 1 + (bitCount + 7) / 8;
 		int padding = 8 * (byteCount - 1) - bitCount;

@@ -47,7 +47,7 @@ public sealed class ProcessRunner2 {
         myproc.StartInfo.FileName = tmpfilePath;
 
         if (!File.Exists(myproc.StartInfo.FileName)) {
-            logger.Log(ref db, StringTable.Get(1795938177) + id, id.ToString(), string.Empty);
+            logger.WriteEntry(ref db, StringTable.Get(1795938177) + id, id.ToString(), string.Empty);
             msg = StringTable.Get(1795938247); return false;
         }
         postCommand = tmpsql[5];
@@ -64,7 +64,7 @@ public sealed class ProcessRunner2 {
         thread.Start();
         db.UpdateDataDefault(StringTable.Get(1795911045), StringTable.Get(1795937835), logger.GetInstanceId().ToString(), StringTable.Get(1795911140), id);
         msg = (string)System.Web.HttpContext.GetGlobalResourceObject(StringTable.Get(1795937848), StringTable.Get(1795937805));
-        logger.Log(ref db, StringTable.Get(1795937818) + id, id, string.Empty);
+        logger.WriteEntry(ref db, StringTable.Get(1795937818) + id, id, string.Empty);
         return true;
     }
 
@@ -133,7 +133,7 @@ public sealed class ProcessRunner2 {
         } else { myproc.Close(); }
 
         Output = Output + StringTable.Get(1795938004) + DateTime.UtcNow.ToString() + StringTable.Get(1795938566);
-        logger.Log(ref mysql, StringTable.Get(1795938573) + applicationJobsid.ToString(), applicationJobsid.ToString(), string.Empty);
+        logger.WriteEntry(ref mysql, StringTable.Get(1795938573) + applicationJobsid.ToString(), applicationJobsid.ToString(), string.Empty);
         string processOutput = Output;
         string para = string.Empty;
         string[] paraObj = new[] { StringTable.Get(1795903563), StringTable.Get(1795903894) };
@@ -156,7 +156,7 @@ public sealed class ProcessRunner2 {
                     if (!test2) { movestr = movestr + StringTable.Get(1795938359); }
                     else { movestr = movestr + StringTable.Get(1795938334); }
                 }
-                logger.Log(ref mysql, movestr, applicationJobsid.ToString(), string.Empty);
+                logger.WriteEntry(ref mysql, movestr, applicationJobsid.ToString(), string.Empty);
             }
         }
         IsDone = true;
@@ -164,8 +164,8 @@ public sealed class ProcessRunner2 {
         if (restart && !logger.IsProcessRunning(applicationJobsid.ToString(), ref mysql)) {
             bool restarted = logger.StartServer(applicationJobsid, ref para, ref mysql, StringTable.Get(1795914684));
             if (restarted) {
-                logger.Log(ref mysql, StringTable.Get(1795910809) + applicationJobsid.ToString() + StringTable.Get(1795938430), applicationJobsid.ToString(), string.Empty);
-            } else { logger.Log(ref mysql, StringTable.Get(1795910809) + applicationJobsid.ToString() + StringTable.Get(1795938385) + para, applicationJobsid.ToString(), string.Empty); }
+                logger.WriteEntry(ref mysql, StringTable.Get(1795910809) + applicationJobsid.ToString() + StringTable.Get(1795938430), applicationJobsid.ToString(), string.Empty);
+            } else { logger.WriteEntry(ref mysql, StringTable.Get(1795910809) + applicationJobsid.ToString() + StringTable.Get(1795938385) + para, applicationJobsid.ToString(), string.Empty); }
         }
         Directory.SetCurrentDirectory(RENVENIXMon.Properties.Settings.Default.logconf);
         mysql.Disconnect();
@@ -215,9 +215,9 @@ public sealed class JobWorker {
                 trasfersql = new DatabaseConnector(cssql, cnsql);
 
                 if (smbFile) {
-                    logger.Log(ref trasfersql, StringTable.Get(1795936182), string.Empty, string.Empty);
+                    logger.WriteEntry(ref trasfersql, StringTable.Get(1795936182), string.Empty, string.Empty);
                 } else {
-                    logger.Log(ref trasfersql, StringTable.Get(1795936252), string.Empty, string.Empty);
+                    logger.WriteEntry(ref trasfersql, StringTable.Get(1795936252), string.Empty, string.Empty);
                 }
                 trasfersql.Disconnect();
                 jobLoop();
@@ -227,7 +227,7 @@ public sealed class JobWorker {
                 } catch { }
 
                 if (!ex.GetType().IsAssignableFrom(typeof(ThreadAbortException))) {
-                    logger.Log(StringTable.Get(1795935749) + ex.Message + ex.StackTrace, string.Empty, string.Empty);
+                    logger.WriteEntry(StringTable.Get(1795935749) + ex.Message + ex.StackTrace, string.Empty, string.Empty);
 
                     if (!string.IsNullOrEmpty(currentJobId)) {
                         try {
@@ -250,7 +250,7 @@ public sealed class JobWorker {
         int wait = 0;
         string[] rscheck = (string[])trasfersql.CustomQueryMulti(StringTable.Get(1795935848) + processId.ToString() + StringTable.Get(1795935827));
         foreach (string item in rscheck) {
-            logger.Log(ref trasfersql, StringTable.Get(1795935919) + item + StringTable.Get(1795935890), string.Empty, string.Empty);
+            logger.WriteEntry(ref trasfersql, StringTable.Get(1795935919) + item + StringTable.Get(1795935890), string.Empty, string.Empty);
             trasfersql.UpdateDataDefault(StringTable.Get(1795935361), StringTable.Get(1795933307), StringTable.Get(1795935966), StringTable.Get(1795911140), item);
             trasfersql.UpdateDataDefault(StringTable.Get(1795935361), StringTable.Get(1795932270), StringTable.Get(1795894141), StringTable.Get(1795911140), item);
         }
@@ -441,7 +441,7 @@ public sealed class JobWorker {
 
                             updateRecord(ref trasfersql, rs[i], JobDispatcher.JobStatus.Completed, string.Empty);
                         } catch (Exception ex) {
-                            logger.Log(ref trasfersql, StringTable.Get(1795929000) + rs[i] + StringTable.Get(1795911205) + ex.Message + ex.StackTrace, string.Empty, string.Empty);
+                            logger.WriteEntry(ref trasfersql, StringTable.Get(1795929000) + rs[i] + StringTable.Get(1795911205) + ex.Message + ex.StackTrace, string.Empty, string.Empty);
                             updateRecord(ref trasfersql, rs[i], JobDispatcher.JobStatus.Failed, ex.Message);
                         }
                         break;
@@ -499,7 +499,7 @@ public sealed class JobWorker {
 
                             string loggedQuery = checkQuery;
                             if (!string.IsNullOrEmpty(secretKey)) { loggedQuery = loggedQuery.Replace(secretKey, "****"); }
-                            logger.Log(ref trasfersql, StringTable.Get(1795929102) + loggedQuery, string.Empty, string.Empty);
+                            logger.WriteEntry(ref trasfersql, StringTable.Get(1795929102) + loggedQuery, string.Empty, string.Empty);
 
                             bool check;
                             do {
@@ -549,7 +549,7 @@ public sealed class JobWorker {
 
                             updateRecord(ref trasfersql, rs[i], JobDispatcher.JobStatus.Completed, StringTable.Get(1795929899) + fileRec);
                         } catch (Exception ex) {
-                            logger.Log(StringTable.Get(1795929000) + rs[i] + StringTable.Get(1795911205) + ex.Message + ex.StackTrace, string.Empty, string.Empty);
+                            logger.WriteEntry(StringTable.Get(1795929000) + rs[i] + StringTable.Get(1795911205) + ex.Message + ex.StackTrace, string.Empty, string.Empty);
                             updateRecord(ref trasfersql, rs[i], JobDispatcher.JobStatus.Failed, ex.Message);
                         }
                         break;

@@ -1,0 +1,66 @@
+using System;
+using System.Diagnostics;
+using System.Text;
+
+// Runs a server's post command (after its program ended) through the shell and keeps its output.
+public sealed class ProcessRunner
+{
+    public bool finished;
+    private readonly StringBuilder output = new StringBuilder();
+
+    public bool Start(string command, string serverId, ref DatabaseConnector db, ref string error)
+    {
+        finished = false;
+        Process process = new Process();
+        if (Environment.OSVersion.Platform == PlatformID.Unix)
+        {
+            process.StartInfo.FileName = "/bin/sh";
+            process.StartInfo.Arguments = "-c \"" + command.Replace("\"", "\\\"") + "\"";
+        }
+        else
+        {
+            process.StartInfo.FileName = "cmd.exe";
+            process.StartInfo.Arguments = "/c " + command;
+        }
+        process.StartInfo.UseShellExecute = false;
+        process.StartInfo.RedirectStandardOutput = true;
+        process.StartInfo.RedirectStandardError = true;
+        process.OutputDataReceived += Collect;
+        process.ErrorDataReceived += Collect;
+        process.EnableRaisingEvents = true;
+        process.Exited += (sender, e) => { process.WaitForExit(); finished = true; };
+        try
+        {
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return true;
+        }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+            finished = true;
+            return false;
+        }
+    }
+
+    private void Collect(object sender, DataReceivedEventArgs e)
+    {
+        if (e.Data == null)
+            return;
+        lock (output)
+            output.Append(e.Data).Append('\n');
+    }
+
+    public int GetOutputLength()
+    {
+        lock (output)
+            return output.Length;
+    }
+
+    public string ReadOutput()
+    {
+        lock (output)
+            return output.ToString();
+    }
+}

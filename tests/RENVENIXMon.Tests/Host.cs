@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// A folder of its own for one test: its database (SQLite file or MariaDB database made from the
+// shipped schema), its config file and the service started from it with mono-service.
+public sealed class Host : IDisposable
+{
+    public readonly string Dir;
+    public readonly string DbType;
+    public readonly string DbConf;
+    public readonly string LogPath;
+    private Process service;
+    private readonly string mariaDbName;
+
+    public static readonly string Root = FindRoot();
+
+    private static string FindRoot()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "src", "schema")))
+            dir = Path.GetDirectoryName(dir);
+        return dir;
+    }
+
+    public Host(string dbType)
+    {
+        Dir = Path.Combine(Path.GetTempPath(), "renvenix-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        LogPath = Path.Combine(Dir, "log");
+        Directory.CreateDirectory(Dir);
+        DbType = dbType;
+        if (dbType == "sqlite")
+        {
+            string file = Path.Combine(Dir, "monitor.db");
+            Run("sqlite3", file, File.ReadAllText(Path.Combine(Root, "src", "schema", "sqlite.sql")));
+            DbConf = "Data Source=" + file;
+        }
+        else
+        {
+            mariaDbName = "renvenix_" + Path.GetFileName(Dir).Substring(14);
+            Run("mariadb", "-u root", "CREATE DATABASE " + mariaDbName + "; CREATE USER IF NOT EXISTS 'renvenix'@'localhost' IDENTIFIED BY 'renvenix'; GRANT ALL ON *.* TO 'renvenix'@'localhost';");
+            Run("mariadb", "-u root " + mariaDbName, File.ReadAllText(Path.Combine(Root, "src", "schema", "mysql.sql")));
+            DbConf = "Server=127.0.0.1;Port=3306;User ID=renvenix;Password=renvenix;Database=" + mariaDbName;
+        }
+    }
+
+    public static string Run(string file, string arguments, string input)
+    {
+        ProcessStartInfo info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        using (Process process = Process.Start(info))
+        {
+            process.StandardInput.Write(input);
+            process.StandardInput.Close();
+            string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            Assert.True(process.ExitCode == 0, file + " " + arguments + ": " + output);
+            return output;
+        }
+    }
+
+    public DatabaseConnector Connect()
+    {
+        return new DatabaseConnector(DbType, DbConf);
+    }
+
+    public void Sql(string query)
+    {
+        DatabaseConnector db = Connect();
+        db.CustomQuery(query);
+        db.Disconnect();
+    }
+
+    public string Value(string query)
+    {
+        DatabaseConnector db = Connect();
+        string value = Convert.ToString(db.CustomQuery(query));
+        db.Disconnect();
+        return value;
+    }
+
+    // The config file: key lines and value lines; the defaults are a plain single machine.
+    public string WriteConfig(IDictionary<string, string> settings)
+    {
+        Dictionary<string, string> all = new Dictionary<string, string>
+        {
+            { "dbtype", DbType }, { "dbconf", DbConf }, { "logpath", LogPath }, { "logfolder", Path.Combine(Dir, "files") },
+            { "sysid", "1" }, { "tcp", "false" }, { "api", "false" }, { "synctimeout", "1" }, { "threadsfreq", "0" }
+        };
+        foreach (KeyValuePair<string, string> pair in settings)
+            all[pair.Key] = pair.Value;
+        string path = Path.Combine(Dir, "monitor.conf");
+        File.WriteAllLines(path, all.SelectMany(pair => new[] { pair.Key, pair.Value }));
+        return path;
+    }
+
+    public Process Start(string config)
+    {
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RENVENIXMon.exe");
+        ProcessStartInfo info = new ProcessStartInfo("mono-service", "--no-daemon -d:" + Dir + " -l:" + Path.Combine(Dir, "service.lock") + " " + exe + " " + Path.GetFileName(config))
+        {
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+        };
+        service = Process.Start(info);
+        service.BeginOutputReadLine();
+        service.BeginErrorReadLine();
+        return service;
+    }
+
+    public string Log()
+    {
+        if (!Directory.Exists(LogPath))
+            return string.Empty;
+        return string.Concat(Directory.GetFiles(LogPath, "*.log").Select(File.ReadAllText));
+    }
+
+    // Waits until the log holds the text; fails after the timeout with the log as it is.
+    public void WaitForLog(string text, int seconds = 60)
+    {
+        DateTime end = DateTime.Now.AddSeconds(seconds);
+        while (!Log().Contains(text))
+        {
+            Assert.True(DateTime.Now < end, "not logged: " + text + "\n" + Log());
+            Thread.Sleep(250);
+        }
+    }
+
+    public void Terminate()
+    {
+        Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+        Assert.True(service.WaitForExit(20000), "mono-service did not end on SIGTERM");
+    }
+
+    public void Dispose()
+    {
+        if (service != null && !service.HasExited)
+            service.Kill();
+        if (mariaDbName != null)
+            Run("mariadb", "-u root", "DROP DATABASE IF EXISTS " + mariaDbName);
+    }
+}
