@@ -110,9 +110,17 @@ public sealed class Logger
     #endregion
 
     #region --> tokens
+    // {column} tokens of a server's row, e.g. "{installpath}/srcds -port {port}"
+    private static readonly string[] tokenColumns = { "id", "name", "ip", "port", "queryport", "maxslots", "installpath", "steamappid", "userid", "machineid" };
+
     public string ReplaceTokens(string text, ref DatabaseConnector db, string serverId)
     {
-        throw new NotImplementedException();
+        if (string.IsNullOrEmpty(text) || text.IndexOf('{') < 0)
+            return text;
+        string[] row = (string[])db.CustomQueryMulti("SELECT " + string.Join(", ", tokenColumns) + " FROM " + StringTable.Get(1795911045) + " WHERE " + StringTable.Get(1795911140) + "=" + Convert.ToInt32(serverId));
+        for (int i = 0; i < row.Length; i++)
+            text = text.Replace("{" + tokenColumns[i] + "}", row[i]);
+        return text;
     }
     #endregion
 

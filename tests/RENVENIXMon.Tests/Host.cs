@@ -17,6 +17,7 @@ public sealed class Host : IDisposable
     public readonly string DbConf;
     public readonly string LogPath;
     private Process service;
+    public readonly System.Text.StringBuilder Output = new System.Text.StringBuilder();
     private readonly string mariaDbName;
 
     public static readonly string Root = FindRoot();
@@ -107,6 +108,8 @@ public sealed class Host : IDisposable
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
         };
         service = Process.Start(info);
+        service.OutputDataReceived += (sender, e) => { lock (Output) Output.AppendLine(e.Data); };
+        service.ErrorDataReceived += (sender, e) => { lock (Output) Output.AppendLine(e.Data); };
         service.BeginOutputReadLine();
         service.BeginErrorReadLine();
         return service;
