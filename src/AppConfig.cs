@@ -30,7 +30,6 @@ public sealed class AppConfig
         request.Add(0);
         using (UdpClient client = new UdpClient())
         {
-            client.Client.ReceiveTimeout = Timeout > 0 ? Timeout : 2000;
             client.Connect(Host, QueryPort > 0 ? QueryPort : GamePort);
             for (int attempt = 0; attempt <= Math.Max(Retries, 0) && !Answered; attempt++)
             {
@@ -38,6 +37,8 @@ public sealed class AppConfig
                 client.Send(request.ToArray(), request.Count);
                 try
                 {
+                    if (!client.Client.Poll((Timeout > 0 ? Timeout : 2000) * 1000, SelectMode.SelectRead))
+                        continue;
                     IPEndPoint from = null;
                     answer = client.Receive(ref from);
                 }

@@ -125,39 +125,244 @@ public sealed class Logger
     #endregion
 
     #region --> processes
+    private static bool IsAlive(string pid)
+    {
+        int id;
+        if (!int.TryParse(pid, out id) || id <= 0)
+            return false;
+        try
+        {
+            return !Process.GetProcessById(id).HasExited;
+        }
+        catch (ArgumentException)
+        {
+            return false;
+        }
+    }
+
     public bool IsProcessRunning(string serverId, ref DatabaseConnector db)
     {
-        throw new NotImplementedException();
+        return IsAlive(db.GetDataBasic(StringTable.Get(1795911045), StringTable.Get(1795904169), StringTable.Get(1795911140), serverId));
     }
 
+    // pendingaction holds the pending_action a warned action waits with
     public ProcessState GetProcessState(int serverId, ref DatabaseConnector db, ref string error)
     {
-        throw new NotImplementedException();
+        string[] row = (string[])db.CustomQueryMulti("SELECT pendingaction, updatepid, pid FROM servers WHERE id=" + serverId);
+        if (row.Length == 0)
+        {
+            error = "Server " + serverId + " does not exist.";
+            return ProcessState.stopped;
+        }
+        if (row[0] == ((int)pending_action.update).ToString())
+            return ProcessState.pending_update;
+        if (row[0] == ((int)pending_action.stop).ToString())
+            return ProcessState.pending_stop;
+        if (row[0] == ((int)pending_action.restart).ToString())
+            return ProcessState.pending_restart;
+        if (IsAlive(row[1]))
+            return ProcessState.updating;
+        return IsAlive(row[2]) ? ProcessState.running : ProcessState.stopped;
     }
 
+    // whether at least limit processes of that program run
     public bool IsInstanceRunning(int limit, string path)
     {
-        throw new NotImplementedException();
+        ProcessMonitor monitor = new ProcessMonitor();
+        int count = 0;
+        foreach (Process process in Process.GetProcessesByName(Environment.OSVersion.Platform == PlatformID.Unix ? Path.GetFileName(path) : Path.GetFileNameWithoutExtension(path)))
+        {
+            try
+            {
+                if (string.Equals(monitor.GetProcessDetails(process.Id).ExecutablePath, path, StringComparison.OrdinalIgnoreCase))
+                    count++;
+            }
+            catch
+            {
+            }
+        }
+        return count >= limit;
     }
 
     public bool StartServer(string serverId, ref DatabaseConnector db)
     {
-        throw new NotImplementedException();
+        string error = string.Empty;
+        if (StartServer(Convert.ToInt32(serverId), ref error, ref db, StringTable.Get(1795915097)))
+            return true;
+        WriteEntry(ref db, "Server " + serverId + " could not be started: " + error, serverId, string.Empty);
+        return false;
     }
 
-    public bool StartServer(int serverId, ref string error, ref DatabaseConnector db, string restart)
+    // monitor "1" also switches the row's monitoring on, as a start the panel asks for does
+    public bool StartServer(int serverId, ref string error, ref DatabaseConnector db, string monitor)
     {
-        throw new NotImplementedException();
+        string id = serverId.ToString();
+        string[] row = (string[])db.CustomQueryMulti("SELECT executable, parameters, arguments, launcher, machineid FROM servers WHERE id=" + id);
+        if (row.Length == 0)
+        {
+            error = "Server " + id + " does not exist.";
+            return false;
+        }
+        Process process = new Process();
+        process.StartInfo.FileName = ReplaceTokens(row[0], ref db, id);
+        process.StartInfo.Arguments = (ReplaceTokens(row[1], ref db, id) + " " + ReplaceTokens(row[2], ref db, id)).Trim();
+        if (!File.Exists(process.StartInfo.FileName))
+        {
+            error = "File not found: " + process.StartInfo.FileName;
+            return false;
+        }
+        process.StartInfo.WorkingDirectory = Path.GetDirectoryName(process.StartInfo.FileName);
+        process.StartInfo.UseShellExecute = false;
+        process.StartInfo.RedirectStandardOutput = true;
+        process.StartInfo.RedirectStandardError = true;
+        try
+        {
+            process.Start();
+        }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+            return false;
+        }
+        new ServerOutput(process, db, id).Capture();
+        int pid = process.Id;
+        if (!string.IsNullOrEmpty(row[3]))
+        {
+            // a launcher hands over to the real server: record that one's pid
+            System.Threading.Thread.Sleep(5000);
+            string message = string.Empty;
+            int found = new ProcessMonitor().TryFindMatchingProcess(row[3], ref db, id, ref message, row[4]);
+            if (found > 0)
+                pid = found;
+            else
+                WriteEntry(ref db, "Server " + id + ": the launched server was not found: " + message, id, string.Empty);
+        }
+        db.UpdateMultiData(StringTable.Get(1795911045), new string[] { StringTable.Get(1795904169), "startedat" }, new string[] { pid.ToString(), GetTimestamp().ToString() }, StringTable.Get(1795911140), id);
+        if (monitor == StringTable.Get(1795914684))
+            db.UpdateDataDefault(StringTable.Get(1795911045), "monitored", monitor, StringTable.Get(1795911140), id);
+        WriteEntry(ref db, "Server " + id + " started as process " + pid + ": " + process.StartInfo.FileName, id, string.Empty);
+        return true;
     }
 
-    public bool KillProcess(string serverId, ref DatabaseConnector db, ref string error, bool expired, bool warn, bool clearPid, pending_action action, bool queryFailed, bool shutdown)
+    // Keeps the last lines a server printed in its row, words of its command line masked.
+    private sealed class ServerOutput
     {
-        throw new NotImplementedException();
+        private readonly Process process;
+        private readonly DatabaseConnector db;
+        private readonly string serverId;
+        private readonly List<string> masked = new List<string>();
+        private readonly System.Text.StringBuilder text = new System.Text.StringBuilder();
+        private System.Threading.Timer timer;
+        private bool changed;
+
+        public ServerOutput(Process process, DatabaseConnector db, string serverId)
+        {
+            this.process = process;
+            this.db = new DatabaseConnector(db.databaseType, db.connectionString);
+            this.db.Disconnect();
+            this.serverId = serverId;
+            foreach (string word in process.StartInfo.Arguments.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                if (word.Length > 2 && word.ToLower() != StringTable.Get(1795912817))
+                    masked.Add(word);
+            masked.Add(process.StartInfo.WorkingDirectory);
+        }
+
+        public void Capture()
+        {
+            process.OutputDataReceived += Received;
+            process.ErrorDataReceived += Received;
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            timer = new System.Threading.Timer(state => Save(), null, 2000, 2000);
+        }
+
+        private void Received(object sender, DataReceivedEventArgs e)
+        {
+            if (e.Data == null)
+                return;
+            string line = e.Data;
+            foreach (string word in masked)
+                line = line.Replace(word, new string('*', word.Length / 2));
+            lock (text)
+            {
+                text.Append(line).Append('\n');
+                if (text.Length > 8000)
+                    text.Remove(0, text.Length - 8000);
+                changed = true;
+            }
+        }
+
+        private void Save()
+        {
+            string output;
+            lock (text)
+            {
+                if (!changed)
+                {
+                    if (process.HasExited)
+                        timer.Dispose();
+                    return;
+                }
+                changed = false;
+                output = text.ToString();
+            }
+            try
+            {
+                db.Reconnect();
+                db.UpdateDataDefault(StringTable.Get(1795911045), "output", output, StringTable.Get(1795911140), serverId);
+                db.Disconnect();
+            }
+            catch
+            {
+            }
+        }
     }
 
+    // force: no time to end by itself; warn: with warnings set in the row, the action waits as pending
+    public bool KillProcess(string serverId, ref DatabaseConnector db, ref string error, bool force, bool warn, bool clearPid, pending_action action, bool queryFailed, bool shutdown)
+    {
+        try
+        {
+            string[] row = (string[])db.CustomQueryMulti("SELECT pid, pendingwarn, pendingwait FROM servers WHERE id=" + Convert.ToInt32(serverId));
+            if (warn && row[1] == StringTable.Get(1795914684) && IsAlive(row[0]))
+            {
+                int wait = Convert.ToInt32(row[2]) > 0 ? Convert.ToInt32(row[2]) : 300;
+                db.UpdateMultiData(StringTable.Get(1795911045), new string[] { "pendingaction", "pendingtime" }, new string[] { ((int)action).ToString(), (GetTimestamp() + wait).ToString() }, StringTable.Get(1795911140), serverId);
+                WriteEntry(ref db, "Server " + serverId + ": " + action + " pending in " + wait + " seconds, players warned.", serverId, string.Empty);
+                return true;
+            }
+            if (IsAlive(row[0]))
+            {
+                Process process = Process.GetProcessById(Convert.ToInt32(row[0]));
+                if (!force && !shutdown && Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    Process.Start("kill", "-TERM " + row[0]).WaitForExit();
+                    process.WaitForExit(10000);
+                }
+                if (!process.HasExited)
+                    process.Kill();
+                process.WaitForExit(10000);
+            }
+            if (clearPid)
+                db.UpdateDataDefault(StringTable.Get(1795911045), StringTable.Get(1795904169), StringTable.Get(1795915097), StringTable.Get(1795911140), serverId);
+            WriteEntry(ref db, "Server " + serverId + " stopped" + (queryFailed ? " after failed queries." : "."), serverId, string.Empty);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+            return false;
+        }
+    }
+
+    // immediate: now, without the warnings a pending restart gives
     public bool RestartProcess(string serverId, ref DatabaseConnector db, ref string error, bool immediate)
     {
-        throw new NotImplementedException();
+        if (!KillProcess(serverId, ref db, ref error, false, !immediate, true, pending_action.restart, false, false))
+            return false;
+        if (GetProcessState(Convert.ToInt32(serverId), ref db, ref error) == ProcessState.pending_restart)
+            return true;
+        return StartServer(Convert.ToInt32(serverId), ref error, ref db, StringTable.Get(1795915097));
     }
 
     public bool StopProcess(string serverId, ref DatabaseConnector db, ref string error)
@@ -170,14 +375,41 @@ public sealed class Logger
         throw new NotImplementedException();
     }
 
+    // -1 when the server does not answer
     public int GetPlayerCount(ref DatabaseConnector db, string serverId)
     {
-        throw new NotImplementedException();
+        string[] row = (string[])db.CustomQueryMulti("SELECT ip, queryip, port, queryport, querytimeout, queryretries, queryparams, querytype FROM servers WHERE id=" + Convert.ToInt32(serverId));
+        AppConfig query = new AppConfig
+        {
+            Enabled = true,
+            Host = row[1] != string.Empty && row[1] != StringTable.Get(1795915097) ? row[1] : row[0],
+            GamePort = Convert.ToInt32(row[2]),
+            QueryPort = Convert.ToInt32(row[3]),
+            Timeout = Convert.ToInt32(row[4]),
+            Retries = Convert.ToInt32(row[5]),
+            QueryString = row[6],
+            QueryType = ReplaceTokens(row[7], ref db, serverId)
+        };
+        try
+        {
+            query.Query();
+        }
+        catch
+        {
+            return -1;
+        }
+        return query.Answered ? Convert.ToInt32(query.Players) : -1;
     }
 
+    // the notice of a server stopped for running more slots than its row allows: logged, and mailed to the owner
     public void SendSlotNotice(ref DatabaseConnector db, string serverId, bool stopped, int slots)
     {
-        throw new NotImplementedException();
+        string notice = "Server " + serverId + (stopped ? " was stopped: " : ": ") + "it ran more than the " + slots + " slots it is allowed.";
+        WriteEntry(ref db, notice, serverId, string.Empty);
+        string[] owner = (string[])db.CustomQueryMulti("SELECT users.email FROM users, servers WHERE users.id=servers.userid AND servers.id=" + Convert.ToInt32(serverId));
+        string error = string.Empty;
+        if (owner.Length > 0 && owner[0] != string.Empty && !new ReportWriter(logPath).SendMail(ref db, owner[0], string.Empty, "Server " + serverId + " stopped", notice, ref error))
+            WriteEntry(ref db, "Slot notice not mailed: " + error, serverId, string.Empty);
     }
 
     public void LoadWarningMessages(uint warningSet, int serverId, ref List<string> messages)
@@ -185,24 +417,71 @@ public sealed class Logger
         throw new NotImplementedException();
     }
 
+    // the day (since 1970, UTC): the same on every machine of the panel
     public int GetInstanceId()
     {
-        throw new NotImplementedException();
+        return (int)(GetTimestamp() / 86400);
     }
 
-    public void SetAffinity(int processId, string mask, string priority)
+    public void SetAffinity(int processId, string mask, string niceness)
     {
-        throw new NotImplementedException();
+        Process.Start("taskset", "-p " + mask + " " + processId).WaitForExit();
+        if (niceness != StringTable.Get(1795915097))
+            Process.Start("renice", "-n " + niceness + " -p " + processId).WaitForExit();
     }
 
-    public bool RunPostActions(string serverId, ref DatabaseConnector db, string[] actions, ref string folders, bool log, bool preStart)
+    // each action is a file or folder (tokens replaced) that is removed; recreate leaves an empty folder in its place
+    public bool RunPostActions(string serverId, ref DatabaseConnector db, string[] actions, ref string folders, bool log, bool recreate)
     {
-        throw new NotImplementedException();
+        bool done = true;
+        foreach (string action in actions)
+        {
+            string path = ReplaceTokens(action.Trim(), ref db, serverId);
+            try
+            {
+                if (Directory.Exists(path))
+                {
+                    Directory.Delete(path, true);
+                    if (recreate)
+                        Directory.CreateDirectory(path);
+                }
+                else if (File.Exists(path))
+                    File.Delete(path);
+                folders += path + ";";
+                if (log)
+                    WriteEntry(ref db, "Server " + serverId + ": removed " + path, serverId, string.Empty);
+            }
+            catch (Exception ex)
+            {
+                done = false;
+                WriteEntry(ref db, "Server " + serverId + ": could not remove " + path + ": " + ex.Message, serverId, string.Empty);
+            }
+        }
+        return done;
     }
 
-    public bool MoveOutputFiles(ref DatabaseConnector db, string target, string serverId, bool first, ref string error)
+    // moves the server's files (its row's movefiles, or movelogs: a folder or a pattern, tokens replaced) into target
+    public bool MoveOutputFiles(ref DatabaseConnector db, string target, string serverId, bool files, ref string error)
     {
-        throw new NotImplementedException();
+        try
+        {
+            string source = ReplaceTokens(db.GetDataBasic(StringTable.Get(1795911045), files ? "movefiles" : "movelogs", StringTable.Get(1795911140), serverId), ref db, serverId);
+            string folder = Directory.Exists(source) ? source : Path.GetDirectoryName(source);
+            Directory.CreateDirectory(target);
+            foreach (string file in Directory.GetFiles(folder, Directory.Exists(source) ? "*" : Path.GetFileName(source)))
+            {
+                string moved = Path.Combine(target, Path.GetFileName(file));
+                if (File.Exists(moved))
+                    File.Delete(moved);
+                File.Move(file, moved);
+            }
+            return true;
+        }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+            return false;
+        }
     }
 
     public void InstallWorkshopItem(int itemId, int serverId)

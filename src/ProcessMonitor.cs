@@ -17,6 +17,14 @@ internal sealed class ProcessMonitor {
     public ProcessMonitor() {
     }
 
+    public ProcessMonitor(string databaseType, string connectionString, string logName, int monitorId, bool debugMode) {
+        this.databaseType = databaseType;
+        this.connectionString = connectionString;
+        this.logName = logName;
+        this.monitorId = monitorId;
+        this.debugMode = debugMode;
+    }
+
     public void RunLoop() {
         while (!this.stopRequested) {
             this.MonitorTasks();

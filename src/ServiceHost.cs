@@ -29,6 +29,8 @@ public sealed class ServiceHost : System.ServiceProcess.ServiceBase
     private Thread thTransfers;
     private Thread thLogCleaner;
     private JobWorker jobWorker;
+    private ProcessMonitor processMonitor;
+    private Thread thProcessMonitor;
     private string strTCPPort;
     private string strTCPKey;
     private bool bTCPEncryption;
@@ -483,6 +485,9 @@ public sealed class ServiceHost : System.ServiceProcess.ServiceBase
         thTransfers = new Thread(new ThreadStart(jobWorker.Run)); thTransfers.IsBackground = true;
         thTransfers.Start();
         thLogCleaner.Start();
+        processMonitor = new ProcessMonitor(strDBType, strDBConn, strLogPath, Convert.ToInt32(strSysID), bJobLog);
+        thProcessMonitor = new Thread(new ThreadStart(processMonitor.RunLoop)); thProcessMonitor.IsBackground = true;
+        thProcessMonitor.Start();
 
         if (blnIsUnixlike)
         {
@@ -622,6 +627,8 @@ public sealed class ServiceHost : System.ServiceProcess.ServiceBase
         { thTransfers.Abort(); }
         if (thLogCleaner != null)
             thLogCleaner.Abort();
+        if (processMonitor != null)
+            processMonitor.stopRequested = true;
         conn.Disconnect();
     }
     #endregion

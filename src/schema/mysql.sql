@@ -41,8 +41,8 @@ CREATE TABLE servers (
   userid INTEGER NOT NULL DEFAULT 0,
   name TEXT NOT NULL DEFAULT '',
   ip TEXT NOT NULL DEFAULT '',
-  port INTEGER NOT NULL DEFAULT 0,
-  queryport INTEGER NOT NULL DEFAULT 0,
+  port VARCHAR(10) NOT NULL DEFAULT '',
+  queryport VARCHAR(10) NOT NULL DEFAULT '',
   queryip TEXT NOT NULL DEFAULT '',
   querytype TEXT NOT NULL DEFAULT '',
   querymonitor INTEGER NOT NULL DEFAULT 0,
@@ -93,6 +93,10 @@ CREATE TABLE servers (
   moveoutput INTEGER NOT NULL DEFAULT 0,
   movefiles TEXT NOT NULL DEFAULT '',
   movelogs TEXT NOT NULL DEFAULT '',
+  movefilesto TEXT NOT NULL DEFAULT '',
+  movelogsto TEXT NOT NULL DEFAULT '',
+  output TEXT NOT NULL DEFAULT '',
+  launcher TEXT NOT NULL DEFAULT '',
   cpuwatch INTEGER NOT NULL DEFAULT 0,
   cpulimit INTEGER NOT NULL DEFAULT 0,
   cpuduration INTEGER NOT NULL DEFAULT 0,
@@ -167,6 +171,11 @@ INSERT INTO settings (name, value) VALUES ('renewalslastrun', '0');
 INSERT INTO settings (name, value) VALUES ('retentiondays', '0');
 INSERT INTO settings (name, value) VALUES ('steamcmdargs', '');
 INSERT INTO settings (name, value) VALUES ('mailfrom', 'monitor@localhost');
+INSERT INTO settings (name, value) VALUES ('smtphost', '');
+INSERT INTO settings (name, value) VALUES ('smtpport', '25');
+INSERT INTO settings (name, value) VALUES ('smtpuser', '');
+INSERT INTO settings (name, value) VALUES ('smtppassword', '');
+INSERT INTO settings (name, value) VALUES ('smtpssl', '0');
 INSERT INTO settings (name, value) VALUES ('startmailbody', 'Hello {name},
 
 your server was started at {date}.

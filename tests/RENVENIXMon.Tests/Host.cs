@@ -95,6 +95,8 @@ public sealed class Host : IDisposable
         };
         foreach (KeyValuePair<string, string> pair in settings)
             all[pair.Key] = pair.Value;
+        foreach (string unset in settings.Where(pair => pair.Value == null).Select(pair => pair.Key))
+            all.Remove(unset);
         string path = Path.Combine(Dir, "monitor.conf");
         File.WriteAllLines(path, all.SelectMany(pair => new[] { pair.Key, pair.Value }));
         return path;
@@ -125,12 +127,46 @@ public sealed class Host : IDisposable
     // Waits until the log holds the text; fails after the timeout with the log as it is.
     public void WaitForLog(string text, int seconds = 60)
     {
+        WaitFor(() => Log().Contains(text), "not logged: " + text, seconds);
+    }
+
+    public void WaitFor(Func<bool> done, string what, int seconds = 60)
+    {
         DateTime end = DateTime.Now.AddSeconds(seconds);
-        while (!Log().Contains(text))
+        while (!done())
         {
-            Assert.True(DateTime.Now < end, "not logged: " + text + "\n" + Log());
+            Assert.True(DateTime.Now < end, what + "\n" + Log());
             Thread.Sleep(250);
         }
+    }
+
+    public static readonly string GameServer = Path.Combine(Root, "stubs", "gameserver", "bin", "gameserver");
+    private static int nextPort = 27100 + new Random().Next(800);
+
+    // A server row of machine 1 that runs the stand-in game server from a folder of its own.
+    public string AddServer(string arguments = "", string columns = "", string values = "")
+    {
+        int port = nextPort++;
+        string folder = Path.Combine(Dir, "server" + port);
+        Directory.CreateDirectory(folder);
+        File.Copy(GameServer, Path.Combine(folder, "gameserver"));
+        Process.Start("chmod", "+x " + Path.Combine(folder, "gameserver")).WaitForExit();
+        DatabaseConnector db = Connect();
+        db.CustomQuery("INSERT INTO servers (machineid, userid, name, ip, port, queryport, monitored, querymonitor, executable, arguments" + columns
+            + ") VALUES (1, 1, 'server', '127.0.0.1', " + port + ", " + port + ", 1, 1, '" + Path.Combine(folder, "gameserver") + "', '-port {port} " + arguments + "'" + values + ")");
+        string id = Convert.ToString(db.CustomQuery("SELECT MAX(id) FROM servers"));
+        db.Disconnect();
+        return id;
+    }
+
+    public string Server(string id, string column)
+    {
+        return Value("SELECT " + column + " FROM servers WHERE id=" + id);
+    }
+
+    public static bool Alive(string pid)
+    {
+        return File.Exists("/proc/" + pid + "/cmdline") && pid != "0";
     }
 
     public void Terminate()
@@ -143,6 +179,8 @@ public sealed class Host : IDisposable
     {
         if (service != null && !service.HasExited)
             service.Kill();
+        Process.Start("pkill", "-f " + Dir).WaitForExit();
+        Directory.Delete(Dir, true);
         if (mariaDbName != null)
             Run("mariadb", "-u root", "DROP DATABASE IF EXISTS " + mariaDbName);
     }

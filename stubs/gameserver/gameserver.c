@@ -1,0 +1,73 @@
+/*
+ * Stand-in for a game's dedicated server (a plain stand-in, not a game): a long-running program
+ * that prints output, answers the Source engine's A2S_INFO query on its UDP port with its players
+ * and max players, and echoes each line it reads on standard input.
+ *
+ *   gameserver -port N [-maxplayers M] [-players P] [-exitafter S] [words...]
+ *
+ * A file "players" in the working folder, holding "P M", overrides the players and max players
+ * on each query. -exitafter ends it after S seconds (a server that dies).
+ */
+#include <arpa/inet.h>
+#include <poll.h>
+#include <signal.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <time.h>
+#include <unistd.h>
+
+int main(int argc, char **argv)
+{
+    int port = 27015, players = 0, maxplayers = 16, exitafter = 0;
+    for (int i = 1; i + 1 < argc; i++) {
+        if (!strcmp(argv[i], "-port")) port = atoi(argv[i + 1]);
+        else if (!strcmp(argv[i], "-maxplayers")) maxplayers = atoi(argv[i + 1]);
+        else if (!strcmp(argv[i], "-players")) players = atoi(argv[i + 1]);
+        else if (!strcmp(argv[i], "-exitafter")) exitafter = atoi(argv[i + 1]);
+    }
+    signal(SIGPIPE, SIG_IGN); /* keeps running when the monitor that reads its output goes away */
+    setvbuf(stdout, NULL, _IOLBF, 0);
+    printf("gameserver starting:");
+    for (int i = 1; i < argc; i++) printf(" %s", argv[i]);
+    printf("\n");
+
+    int sock = socket(AF_INET, SOCK_DGRAM, 0);
+    struct sockaddr_in addr = { .sin_family = AF_INET, .sin_port = htons(port), .sin_addr.s_addr = htonl(INADDR_ANY) };
+    if (bind(sock, (struct sockaddr *)&addr, sizeof addr) != 0) {
+        printf("port %d is in use\n", port);
+        return 2;
+    }
+    printf("listening on udp port %d\n", port);
+
+    time_t start = time(NULL);
+    struct pollfd fds[2] = { { .fd = sock, .events = POLLIN }, { .fd = 0, .events = POLLIN } };
+    while (!exitafter || time(NULL) - start < exitafter) {
+        if (poll(fds, 2, 500) <= 0) continue;
+        if (fds[1].revents & POLLIN) {
+            char line[512];
+            if (fgets(line, sizeof line, stdin)) printf("command: %s", line);
+            else fds[1].fd = -1;
+        }
+        if (!(fds[0].revents & POLLIN)) continue;
+        unsigned char in[1400];
+        struct sockaddr_in from;
+        socklen_t fromlen = sizeof from;
+        ssize_t n = recvfrom(sock, in, sizeof in, 0, (struct sockaddr *)&from, &fromlen);
+        if (n < 5 || memcmp(in, "\xFF\xFF\xFF\xFF\x54", 5)) continue;
+        FILE *f = fopen("players", "r");
+        if (f) { if (fscanf(f, "%d %d", &players, &maxplayers) != 2) players = maxplayers = 0; fclose(f); }
+        unsigned char out[256] = { 0xFF, 0xFF, 0xFF, 0xFF, 0x49, 17 };
+        size_t len = 6;
+        const char *texts[] = { "RENVENIX test server", "map1", "test", "Test" };
+        for (int t = 0; t < 4; t++) { strcpy((char *)out + len, texts[t]); len += strlen(texts[t]) + 1; }
+        out[len++] = 0; out[len++] = 0;
+        out[len++] = (unsigned char)players;
+        out[len++] = (unsigned char)maxplayers;
+        out[len++] = 0;
+        sendto(sock, out, len, 0, (struct sockaddr *)&from, fromlen);
+        printf("answered a query: %d/%d players\n", players, maxplayers);
+    }
+    printf("gameserver exiting\n");
+    return 0;
+}
