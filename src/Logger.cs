@@ -134,7 +134,7 @@ public sealed class Logger
         {
             return !Process.GetProcessById(id).HasExited;
         }
-        catch (ArgumentException)
+        catch
         {
             return false;
         }
@@ -333,15 +333,16 @@ public sealed class Logger
             }
             if (IsAlive(row[0]))
             {
-                Process process = Process.GetProcessById(Convert.ToInt32(row[0]));
                 if (!force && !shutdown && Environment.OSVersion.Platform == PlatformID.Unix)
                 {
                     Process.Start("kill", "-TERM " + row[0]).WaitForExit();
-                    process.WaitForExit(10000);
+                    for (int wait = 0; wait < 40 && IsAlive(row[0]); wait++)
+                        System.Threading.Thread.Sleep(250);
                 }
-                if (!process.HasExited)
-                    process.Kill();
-                process.WaitForExit(10000);
+                if (IsAlive(row[0]))
+                    Process.GetProcessById(Convert.ToInt32(row[0])).Kill();
+                for (int wait = 0; wait < 40 && IsAlive(row[0]); wait++)
+                    System.Threading.Thread.Sleep(250);
             }
             if (clearPid)
                 db.UpdateDataDefault(StringTable.Get(1795911045), StringTable.Get(1795904169), StringTable.Get(1795915097), StringTable.Get(1795911140), serverId);
@@ -365,14 +366,33 @@ public sealed class Logger
         return StartServer(Convert.ToInt32(serverId), ref error, ref db, StringTable.Get(1795915097));
     }
 
+    // stops the server (after the warnings, when its row sets them) and keeps it stopped
     public bool StopProcess(string serverId, ref DatabaseConnector db, ref string error)
     {
-        throw new NotImplementedException();
+        if (!KillProcess(serverId, ref db, ref error, false, true, true, pending_action.stop, false, false))
+            return false;
+        if (GetProcessState(Convert.ToInt32(serverId), ref db, ref error) != ProcessState.pending_stop)
+            db.UpdateDataDefault(StringTable.Get(1795911045), "monitored", StringTable.Get(1795915097), StringTable.Get(1795911140), serverId);
+        return true;
     }
 
+    // removes the server's install folder, its row and its log rows
     public bool DeleteServer(ref DatabaseConnector db, string serverId, ref string error)
     {
-        throw new NotImplementedException();
+        try
+        {
+            string folder = db.GetDataBasic(StringTable.Get(1795911045), "installpath", StringTable.Get(1795911140), serverId);
+            if (folder != string.Empty && Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            db.DeleteDataBasic(StringTable.Get(1795911045), StringTable.Get(1795911140), serverId);
+            db.DeleteDataBasic("logs", "serverid", serverId);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+            return false;
+        }
     }
 
     // -1 when the server does not answer
@@ -412,9 +432,13 @@ public sealed class Logger
             WriteEntry(ref db, "Slot notice not mailed: " + error, serverId, string.Empty);
     }
 
+    // the warnings of a set, in order, tokens replaced
     public void LoadWarningMessages(uint warningSet, int serverId, ref List<string> messages)
     {
-        throw new NotImplementedException();
+        DatabaseConnector db = new DatabaseConnector(RENVENIXMon.Properties.Settings.Default.dbtype, RENVENIXMon.Properties.Settings.Default.dbconf);
+        foreach (string message in db.GetMultiData("warnings", "message", "warnid", warningSet.ToString(), string.Empty, string.Empty, "ORDER BY id", false, 0))
+            messages.Add(ReplaceTokens(message, ref db, serverId.ToString()));
+        db.Disconnect();
     }
 
     // the day (since 1970, UTC): the same on every machine of the panel

@@ -29,7 +29,7 @@ CREATE TABLE users (
   name TEXT NOT NULL DEFAULT '',
   email TEXT NOT NULL DEFAULT '',
   enabled INTEGER NOT NULL DEFAULT 1,
-  renewalmails INTEGER NOT NULL DEFAULT 0,
+  renewalmails INTEGER NOT NULL DEFAULT 1,
   steamuser TEXT NOT NULL DEFAULT '',
   steampassword TEXT NOT NULL DEFAULT ''
 );
@@ -116,12 +116,13 @@ CREATE TABLE servers (
   timedrun INTEGER NOT NULL DEFAULT 0,
   timedminutes INTEGER NOT NULL DEFAULT 0,
   timedstop INTEGER NOT NULL DEFAULT 0,
-  renewalday INTEGER NOT NULL DEFAULT 0,
+  renewalday VARCHAR(10) NOT NULL DEFAULT '0',
   renewalinfo TEXT NOT NULL DEFAULT '',
   pendingaction INTEGER NOT NULL DEFAULT 0,
   pendingtime BIGINT NOT NULL DEFAULT 0,
   pendingwarn INTEGER NOT NULL DEFAULT 0,
   pendingwarnid INTEGER NOT NULL DEFAULT 0,
+  pendingagent INTEGER NOT NULL DEFAULT 0,
   pendingmessage TEXT NOT NULL DEFAULT '',
   pendingwait INTEGER NOT NULL DEFAULT 0,
   rconuser TEXT NOT NULL DEFAULT '',
@@ -152,6 +153,12 @@ CREATE TABLE transfers (
   data2 BLOB NULL,
   data3 BLOB NULL,
   data4 BLOB NULL
+);
+
+CREATE TABLE warnings (
+  id INTEGER PRIMARY KEY AUTOINCREMENT,
+  warnid INTEGER NOT NULL DEFAULT 0,
+  message TEXT NOT NULL DEFAULT ''
 );
 
 CREATE TABLE logs (

@@ -1,9 +1,11 @@
 /*
  * Stand-in for a game's dedicated server (a plain stand-in, not a game): a long-running program
  * that prints output, answers the Source engine's A2S_INFO query on its UDP port with its players
- * and max players, and echoes each line it reads on standard input.
+ * and max players, echoes each line it reads on standard input, and takes console commands on its
+ * TCP port: "login <user> <password>" (checked against -password when given), then
+ * "<command> <text>" lines, each printed and answered "ok".
  *
- *   gameserver -port N [-maxplayers M] [-players P] [-exitafter S] [words...]
+ *   gameserver -port N [-maxplayers M] [-players P] [-password W] [-exitafter S] [words...]
  *
  * A file "players" in the working folder, holding "P M", overrides the players and max players
  * on each query. -exitafter ends it after S seconds (a server that dies).
@@ -20,11 +22,13 @@
 int main(int argc, char **argv)
 {
     int port = 27015, players = 0, maxplayers = 16, exitafter = 0;
+    const char *password = NULL;
     for (int i = 1; i + 1 < argc; i++) {
         if (!strcmp(argv[i], "-port")) port = atoi(argv[i + 1]);
         else if (!strcmp(argv[i], "-maxplayers")) maxplayers = atoi(argv[i + 1]);
         else if (!strcmp(argv[i], "-players")) players = atoi(argv[i + 1]);
         else if (!strcmp(argv[i], "-exitafter")) exitafter = atoi(argv[i + 1]);
+        else if (!strcmp(argv[i], "-password")) password = argv[i + 1];
     }
     signal(SIGPIPE, SIG_IGN); /* keeps running when the monitor that reads its output goes away */
     setvbuf(stdout, NULL, _IOLBF, 0);
@@ -38,12 +42,40 @@ int main(int argc, char **argv)
         printf("port %d is in use\n", port);
         return 2;
     }
-    printf("listening on udp port %d\n", port);
+    int console = socket(AF_INET, SOCK_STREAM, 0), on = 1;
+    setsockopt(console, SOL_SOCKET, SO_REUSEADDR, &on, sizeof on);
+    if (bind(console, (struct sockaddr *)&addr, sizeof addr) != 0 || listen(console, 4) != 0) {
+        printf("port %d is in use\n", port);
+        return 2;
+    }
+    printf("listening on udp and tcp port %d\n", port);
 
     time_t start = time(NULL);
-    struct pollfd fds[2] = { { .fd = sock, .events = POLLIN }, { .fd = 0, .events = POLLIN } };
+    struct pollfd fds[4] = { { .fd = sock, .events = POLLIN }, { .fd = 0, .events = POLLIN }, { .fd = console, .events = POLLIN }, { .fd = -1, .events = POLLIN } };
+    FILE *session = NULL;
+    int loggedin = 0;
     while (!exitafter || time(NULL) - start < exitafter) {
-        if (poll(fds, 2, 500) <= 0) continue;
+        if (poll(fds, 4, 500) <= 0) continue;
+        if ((fds[2].revents & POLLIN) && !session) {
+            fds[3].fd = accept(console, NULL, NULL);
+            session = fdopen(fds[3].fd, "r+");
+            setvbuf(session, NULL, _IOLBF, 0);
+            loggedin = 0;
+        }
+        if (session && (fds[3].revents & (POLLIN | POLLHUP))) {
+            char line[512], user[128], pass[128];
+            if (!fgets(line, sizeof line, session)) {
+                fclose(session);
+                session = NULL;
+                fds[3].fd = -1;
+            } else if (!loggedin) {
+                loggedin = sscanf(line, "login %127s %127s", user, pass) >= 1 && (!password || !strcmp(pass, password));
+                fprintf(session, loggedin ? "ok\n" : "denied\n");
+            } else {
+                printf("console: %s", line);
+                fprintf(session, "ok\n");
+            }
+        }
         if (fds[1].revents & POLLIN) {
             char line[512];
             if (fgets(line, sizeof line, stdin)) printf("command: %s", line);

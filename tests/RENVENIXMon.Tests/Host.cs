@@ -102,10 +102,12 @@ public sealed class Host : IDisposable
         return path;
     }
 
-    public Process Start(string config)
+    // fakeTime: the service's clock starts at that UTC time (faketime), e.g. "2026-12-15 00:01:00"
+    public Process Start(string config, string fakeTime = null)
     {
         string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RENVENIXMon.exe");
-        ProcessStartInfo info = new ProcessStartInfo("mono-service", "--no-daemon -d:" + Dir + " -l:" + Path.Combine(Dir, "service.lock") + " " + exe + " " + Path.GetFileName(config))
+        string arguments = "--no-daemon -d:" + Dir + " -l:" + Path.Combine(Dir, "service.lock") + " " + exe + " " + Path.GetFileName(config);
+        ProcessStartInfo info = new ProcessStartInfo(fakeTime == null ? "mono-service" : "faketime", fakeTime == null ? arguments : "-f \"@" + fakeTime + "\" mono-service " + arguments)
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
         };
@@ -159,9 +161,34 @@ public sealed class Host : IDisposable
         return id;
     }
 
+    // mails go to the sink; user 1 is Ann
+    public SmtpSink Mail()
+    {
+        SmtpSink sink = new SmtpSink();
+        Sql("INSERT INTO users (id, name, email) VALUES (1, 'Ann', 'ann@example.org')");
+        Sql("UPDATE settings SET value='127.0.0.1' WHERE name='smtphost'");
+        Sql("UPDATE settings SET value='" + sink.Port + "' WHERE name='smtpport'");
+        return sink;
+    }
+
     public string Server(string id, string column)
     {
         return Value("SELECT " + column + " FROM servers WHERE id=" + id);
+    }
+
+    // starts the stand-in of a server row as if it had been running before, and records its pid
+    public Process Run(string id)
+    {
+        string executable = Server(id, "executable");
+        Process process = Process.Start(new ProcessStartInfo(executable, Server(id, "arguments").Replace("{port}", Server(id, "port"))) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(executable), RedirectStandardOutput = true });
+        Sql("UPDATE servers SET pid=" + process.Id + " WHERE id=" + id);
+        Thread.Sleep(300);
+        return process;
+    }
+
+    public static long Timestamp(DateTime utc)
+    {
+        return (long)(utc - new DateTime(1970, 1, 1)).TotalSeconds;
     }
 
     public static bool Alive(string pid)
@@ -180,7 +207,13 @@ public sealed class Host : IDisposable
         if (service != null && !service.HasExited)
             service.Kill();
         Process.Start("pkill", "-f " + Dir).WaitForExit();
-        Directory.Delete(Dir, true);
+        try
+        {
+            Directory.Delete(Dir, true);
+        }
+        catch (IOException)
+        {
+        }
         if (mariaDbName != null)
             Run("mariadb", "-u root", "DROP DATABASE IF EXISTS " + mariaDbName);
     }

@@ -54,11 +54,10 @@ public class ServerTests
     [Fact]
     public void Owner_rules_linked_servers_and_the_start_mail()
     {
-        SmtpSink sink = new SmtpSink();
         using (Host host = new Host("sqlite"))
         {
-            host.Sql("INSERT INTO users (id, name, email, enabled) VALUES (1, 'Ann', 'ann@example.org', 1), (2, 'Bob', 'bob@example.org', 0)");
-            host.Sql("UPDATE settings SET value='127.0.0.1' WHERE name='smtphost'; UPDATE settings SET value='" + sink.Port + "' WHERE name='smtpport'");
+            SmtpSink sink = host.Mail();
+            host.Sql("INSERT INTO users (id, name, email, enabled) VALUES (2, 'Bob', 'bob@example.org', 0)");
             string suspended = host.AddServer();
             host.Sql("UPDATE servers SET userid=2 WHERE id=" + suspended);
             string main = host.AddServer("", ", stoplinked, notifyonstart, startmessage", ", 1, 1, 'hello from {name}'");
@@ -85,11 +84,9 @@ public class ServerTests
     [Fact]
     public void Running_servers_are_queried_failures_counted_and_slots_held()
     {
-        SmtpSink sink = new SmtpSink();
         using (Host host = new Host("sqlite"))
         {
-            host.Sql("INSERT INTO users (id, name, email) VALUES (1, 'Ann', 'ann@example.org')");
-            host.Sql("UPDATE settings SET value='127.0.0.1' WHERE name='smtphost'; UPDATE settings SET value='" + sink.Port + "' WHERE name='smtpport'");
+            SmtpSink sink = host.Mail();
             string silent = host.AddServer("", ", querytimeout", ", 200");
             host.Sql("UPDATE servers SET queryport=queryport+1000 WHERE id=" + silent);
             string crowded = host.AddServer("-players 12 -maxplayers 20", ", maxslots, querytimeout", ", 10, 200");
