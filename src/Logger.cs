@@ -426,10 +426,15 @@ public sealed class Logger
     {
         string notice = "Server " + serverId + (stopped ? " was stopped: " : ": ") + "it ran more than the " + slots + " slots it is allowed.";
         WriteEntry(ref db, notice, serverId, string.Empty);
+        MailOwner(ref db, serverId, "Server " + serverId + " stopped", notice);
+    }
+
+    private void MailOwner(ref DatabaseConnector db, string serverId, string subject, string text)
+    {
         string[] owner = (string[])db.CustomQueryMulti("SELECT users.email FROM users, servers WHERE users.id=servers.userid AND servers.id=" + Convert.ToInt32(serverId));
         string error = string.Empty;
-        if (owner.Length > 0 && owner[0] != string.Empty && !new ReportWriter(logPath).SendMail(ref db, owner[0], string.Empty, "Server " + serverId + " stopped", notice, ref error))
-            WriteEntry(ref db, "Slot notice not mailed: " + error, serverId, string.Empty);
+        if (owner.Length > 0 && owner[0] != string.Empty && !new ReportWriter(logPath).SendMail(ref db, owner[0], string.Empty, subject, text, ref error))
+            WriteEntry(ref db, "Mail to the owner of server " + serverId + " not sent: " + error, serverId, string.Empty);
     }
 
     // the warnings of a set, in order, tokens replaced
@@ -518,19 +523,33 @@ public sealed class Logger
         throw new NotImplementedException();
     }
 
+    // percent of all processors the process used over half a second
     public double GetCpuUsage(ref Process process)
     {
-        throw new NotImplementedException();
+        TimeSpan before = Process.GetProcessById(process.Id).TotalProcessorTime;
+        DateTime start = DateTime.UtcNow;
+        System.Threading.Thread.Sleep(500);
+        TimeSpan after = Process.GetProcessById(process.Id).TotalProcessorTime;
+        return (after - before).TotalMilliseconds / (DateTime.UtcNow - start).TotalMilliseconds / Environment.ProcessorCount * 100;
     }
 
     public void SendCpuAlert(ref DatabaseConnector db, string serverId, bool sendAlerts)
     {
-        throw new NotImplementedException();
+        SendAlert(ref db, serverId, sendAlerts, "CPU");
     }
 
     public void SendMemoryAlert(ref DatabaseConnector db, string serverId, bool sendAlerts)
     {
-        throw new NotImplementedException();
+        SendAlert(ref db, serverId, sendAlerts, "memory");
+    }
+
+    // logged, and with alerts on mailed to the server's owner
+    private void SendAlert(ref DatabaseConnector db, string serverId, bool sendAlerts, string resource)
+    {
+        string alert = "Server " + serverId + " went over its " + resource + " limit.";
+        WriteEntry(ref db, alert, serverId, string.Empty);
+        if (sendAlerts)
+            MailOwner(ref db, serverId, "Server " + serverId + ": " + resource + " alert", alert);
     }
     #endregion
 }

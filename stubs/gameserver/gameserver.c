@@ -5,7 +5,7 @@
  * TCP port: "login <user> <password>" (checked against -password when given), then
  * "<command> <text>" lines, each printed and answered "ok".
  *
- *   gameserver -port N [-maxplayers M] [-players P] [-password W] [-exitafter S] [words...]
+ *   gameserver -port N [-maxplayers M] [-players P] [-password W] [-memory MB] [-exitafter S] [words...]
  *
  * A file "players" in the working folder, holding "P M", overrides the players and max players
  * on each query. -exitafter ends it after S seconds (a server that dies).
@@ -29,6 +29,10 @@ int main(int argc, char **argv)
         else if (!strcmp(argv[i], "-players")) players = atoi(argv[i + 1]);
         else if (!strcmp(argv[i], "-exitafter")) exitafter = atoi(argv[i + 1]);
         else if (!strcmp(argv[i], "-password")) password = argv[i + 1];
+        else if (!strcmp(argv[i], "-memory")) {
+            size_t size = (size_t)atoi(argv[i + 1]) << 20;
+            memset(malloc(size), 1, size); /* a server that holds that much memory */
+        }
     }
     signal(SIGPIPE, SIG_IGN); /* keeps running when the monitor that reads its output goes away */
     setvbuf(stdout, NULL, _IOLBF, 0);
