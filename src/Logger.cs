@@ -431,9 +431,8 @@ public sealed class Logger
 
     private void MailOwner(ref DatabaseConnector db, string serverId, string subject, string text)
     {
-        string[] owner = (string[])db.CustomQueryMulti("SELECT users.email FROM users, servers WHERE users.id=servers.userid AND servers.id=" + Convert.ToInt32(serverId));
         string error = string.Empty;
-        if (owner.Length > 0 && owner[0] != string.Empty && !new ReportWriter(logPath).SendMail(ref db, owner[0], string.Empty, subject, text, ref error))
+        if (!new ReportWriter(logPath).SendOwnerMail(ref db, serverId, subject, text, ref error))
             WriteEntry(ref db, "Mail to the owner of server " + serverId + " not sent: " + error, serverId, string.Empty);
     }
 

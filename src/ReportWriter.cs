@@ -13,14 +13,37 @@ public sealed class ReportWriter
         logPath = path;
     }
 
+    // update mails go to owners whose server row asks for them (notifyonupdate), with the settings' texts
     public void SendUpdateStarted(ref DatabaseConnector db, string serverId)
     {
-        throw new NotImplementedException();
+        SendUpdateMail(ref db, serverId, "updatestartedbody", string.Empty);
     }
 
     public void SendUpdateReport(ref DatabaseConnector db, string serverId, string html)
     {
-        throw new NotImplementedException();
+        SendUpdateMail(ref db, serverId, "updatereportbody", html);
+    }
+
+    private void SendUpdateMail(ref DatabaseConnector db, string serverId, string template, string report)
+    {
+        if (db.GetDataBasic(StringTable.Get(1795911045), "notifyonupdate", StringTable.Get(1795911140), serverId) != StringTable.Get(1795914684))
+            return;
+        string name = db.GetDataBasic(StringTable.Get(1795911045), "name", StringTable.Get(1795911140), serverId);
+        string body = Setting(ref db, template).Replace("{name}", name).Replace("{report}", report);
+        string error = string.Empty;
+        if (!SendOwnerMail(ref db, serverId, "Update of server " + name, body, ref error))
+            new Logger(logPath).WriteEntry(ref db, "Update mail not sent: " + error, serverId, string.Empty);
+    }
+
+    public bool SendOwnerMail(ref DatabaseConnector db, string serverId, string subject, string body, ref string error)
+    {
+        string[] owner = (string[])db.CustomQueryMulti("SELECT users.email FROM users, servers WHERE users.id=servers.userid AND servers.id=" + Convert.ToInt32(serverId));
+        if (owner.Length == 0 || owner[0] == string.Empty)
+        {
+            error = "Server " + serverId + " has no owner with a mail address.";
+            return false;
+        }
+        return SendMail(ref db, owner[0], string.Empty, subject, body, ref error);
     }
 
     private static string Setting(ref DatabaseConnector db, string name)

@@ -65,6 +65,7 @@ CREATE TABLE servers (
   startcount INTEGER NOT NULL DEFAULT 0,
   updateonstart INTEGER NOT NULL DEFAULT 0,
   notifyonstart INTEGER NOT NULL DEFAULT 0,
+  notifyonupdate INTEGER NOT NULL DEFAULT 0,
   startmessage TEXT NOT NULL DEFAULT '',
   stoplinked INTEGER NOT NULL DEFAULT 0,
   linkedto INTEGER NOT NULL DEFAULT 0,
@@ -178,6 +179,8 @@ INSERT INTO settings (name, value) VALUES ('renewalslastrun', '0');
 INSERT INTO settings (name, value) VALUES ('retentiondays', '0');
 INSERT INTO settings (name, value) VALUES ('steamcmdargs', '');
 INSERT INTO settings (name, value) VALUES ('mailfrom', 'monitor@localhost');
+INSERT INTO settings (name, value) VALUES ('updatestartedbody', 'The update of server {name} has started.');
+INSERT INTO settings (name, value) VALUES ('updatereportbody', 'The update of server {name} has finished.<br>{report}');
 INSERT INTO settings (name, value) VALUES ('smtphost', '');
 INSERT INTO settings (name, value) VALUES ('smtpport', '25');
 INSERT INTO settings (name, value) VALUES ('smtpuser', '');
