@@ -512,14 +512,25 @@ public sealed class Logger
         }
     }
 
+    // queues the item's workshop job on this machine and waits (ten minutes at most) until it has ended
     public void InstallWorkshopItem(int itemId, int serverId)
     {
-        throw new NotImplementedException();
+        DatabaseConnector db = new DatabaseConnector(RENVENIXMon.Properties.Settings.Default.dbtype, RENVENIXMon.Properties.Settings.Default.dbconf);
+        int machine = Convert.ToInt32(RENVENIXMon.Properties.Settings.Default.sdefid);
+        int sequence = new JobDispatcher(machine).RunWorkshopInstaller(ref db, machine, serverId.ToString(), itemId.ToString());
+        string status = string.Empty;
+        for (int wait = 0; wait < 1200 && status != ((int)JobDispatcher.JobStatus.Completed).ToString() && status != ((int)JobDispatcher.JobStatus.Failed).ToString(); wait++)
+        {
+            System.Threading.Thread.Sleep(500);
+            status = db.GetDataBasic(StringTable.Get(1795935361), StringTable.Get(1795932270), "sequence", sequence.ToString());
+        }
+        WriteEntry(ref db, "Workshop item " + itemId + " for server " + serverId + ": " + (JobDispatcher.JobStatus)Convert.ToInt32(status == string.Empty ? "0" : status), serverId.ToString(), string.Empty);
+        db.Disconnect();
     }
 
     public void InstallWorkshopItemUnix(string itemId, string serverId)
     {
-        throw new NotImplementedException();
+        InstallWorkshopItem(Convert.ToInt32(itemId), Convert.ToInt32(serverId));
     }
 
     // percent of all processors the process used over half a second

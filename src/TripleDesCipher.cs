@@ -1,8 +1,38 @@
-// Decrypts the Steam passwords the panel stores encrypted.
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+// Triple DES (ECB, PKCS7) with a key made from a passphrase (MD5): the cipher the panel and the
+// monitor share for the Steam passwords they store.
 public sealed class TripleDesCipher
 {
+    private readonly byte[] key;
+
+    public TripleDesCipher() : this("RENVENIX Monitor")
+    {
+    }
+
+    public TripleDesCipher(string passphrase)
+    {
+        using (MD5 md5 = MD5.Create())
+            key = md5.ComputeHash(Encoding.UTF8.GetBytes(passphrase));
+    }
+
+    private ICryptoTransform Transform(bool encrypt)
+    {
+        TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider { Key = key, Mode = CipherMode.ECB, Padding = PaddingMode.PKCS7 };
+        return encrypt ? des.CreateEncryptor() : des.CreateDecryptor();
+    }
+
+    public string EncryptToBase64(string text)
+    {
+        byte[] plain = Encoding.UTF8.GetBytes(text);
+        return Convert.ToBase64String(Transform(true).TransformFinalBlock(plain, 0, plain.Length));
+    }
+
     public string DecryptFromBase64(string text)
     {
-        throw new System.NotImplementedException();
+        byte[] cipher = Convert.FromBase64String(text);
+        return Encoding.UTF8.GetString(Transform(false).TransformFinalBlock(cipher, 0, cipher.Length));
     }
 }

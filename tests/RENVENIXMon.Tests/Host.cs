@@ -17,6 +17,7 @@ public sealed class Host : IDisposable
     public readonly string DbConf;
     public readonly string LogPath;
     private Process service;
+    private readonly List<Process> services = new List<Process>();
     public readonly System.Text.StringBuilder Output = new System.Text.StringBuilder();
     private readonly string mariaDbName;
 
@@ -97,7 +98,7 @@ public sealed class Host : IDisposable
             all[pair.Key] = pair.Value;
         foreach (string unset in settings.Where(pair => pair.Value == null).Select(pair => pair.Key))
             all.Remove(unset);
-        string path = Path.Combine(Dir, "monitor.conf");
+        string path = Path.Combine(Dir, "monitor" + all["sysid"] + ".conf");
         File.WriteAllLines(path, all.SelectMany(pair => new[] { pair.Key, pair.Value }));
         return path;
     }
@@ -106,12 +107,13 @@ public sealed class Host : IDisposable
     public Process Start(string config, string fakeTime = null)
     {
         string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RENVENIXMon.exe");
-        string arguments = "--no-daemon -d:" + Dir + " -l:" + Path.Combine(Dir, "service.lock") + " " + exe + " " + Path.GetFileName(config);
+        string arguments = "--no-daemon -d:" + Dir + " -l:" + Path.Combine(Dir, Path.GetFileName(config) + ".lock") + " " + exe + " " + Path.GetFileName(config);
         ProcessStartInfo info = new ProcessStartInfo(fakeTime == null ? "mono-service" : "faketime", fakeTime == null ? arguments : "-f \"@" + fakeTime + "\" mono-service " + arguments)
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
         };
         service = Process.Start(info);
+        services.Add(service);
         service.OutputDataReceived += (sender, e) => { lock (Output) Output.AppendLine(e.Data); };
         service.ErrorDataReceived += (sender, e) => { lock (Output) Output.AppendLine(e.Data); };
         service.BeginOutputReadLine();
@@ -121,9 +123,7 @@ public sealed class Host : IDisposable
 
     public string Log()
     {
-        if (!Directory.Exists(LogPath))
-            return string.Empty;
-        return string.Concat(Directory.GetFiles(LogPath, "*.log").Select(File.ReadAllText));
+        return string.Concat(Directory.GetFiles(Dir, "RENVENIXMon-*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
     }
 
     // Waits until the log holds the text; fails after the timeout with the log as it is.
@@ -204,8 +204,8 @@ public sealed class Host : IDisposable
 
     public void Dispose()
     {
-        if (service != null && !service.HasExited)
-            service.Kill();
+        foreach (Process started in services.Where(started => !started.HasExited))
+            started.Kill();
         Process.Start("pkill", "-f " + Dir).WaitForExit();
         try
         {
