@@ -24,15 +24,23 @@ public sealed class TripleDesCipher
         return encrypt ? des.CreateEncryptor() : des.CreateDecryptor();
     }
 
+    public byte[] Encrypt(byte[] plain)
+    {
+        return Transform(true).TransformFinalBlock(plain, 0, plain.Length);
+    }
+
+    public byte[] Decrypt(byte[] cipher)
+    {
+        return Transform(false).TransformFinalBlock(cipher, 0, cipher.Length);
+    }
+
     public string EncryptToBase64(string text)
     {
-        byte[] plain = Encoding.UTF8.GetBytes(text);
-        return Convert.ToBase64String(Transform(true).TransformFinalBlock(plain, 0, plain.Length));
+        return Convert.ToBase64String(Encrypt(Encoding.UTF8.GetBytes(text)));
     }
 
     public string DecryptFromBase64(string text)
     {
-        byte[] cipher = Convert.FromBase64String(text);
-        return Encoding.UTF8.GetString(Transform(false).TransformFinalBlock(cipher, 0, cipher.Length));
+        return Encoding.UTF8.GetString(Decrypt(Convert.FromBase64String(text)));
     }
 }

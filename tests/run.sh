@@ -4,6 +4,7 @@
 set -e
 cd "$(dirname "$0")/.."
 dotnet build tests/RENVENIXMon.Tests/RENVENIXMon.Tests.csproj -nologo -v q
+dotnet build stubs/panel/panel.csproj -nologo -v q
 mkdir -p stubs/gameserver/bin
 cc -O2 -o stubs/gameserver/bin/gameserver stubs/gameserver/gameserver.c
 runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
