@@ -140,6 +140,13 @@ public sealed class Logger
         }
     }
 
+    // ten seconds at most
+    private static void WaitUntilGone(string pid)
+    {
+        for (int wait = 0; wait < 40 && IsAlive(pid); wait++)
+            System.Threading.Thread.Sleep(250);
+    }
+
     public bool IsProcessRunning(string serverId, ref DatabaseConnector db)
     {
         return IsAlive(db.GetDataBasic(StringTable.Get(1795911045), StringTable.Get(1795904169), StringTable.Get(1795911140), serverId));
@@ -331,18 +338,15 @@ public sealed class Logger
                 WriteEntry(ref db, "Server " + serverId + ": " + action + " pending in " + wait + " seconds, players warned.", serverId, string.Empty);
                 return true;
             }
+            if (IsAlive(row[0]) && !force && !shutdown && Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                Process.Start("kill", "-TERM " + row[0]).WaitForExit();
+                WaitUntilGone(row[0]);
+            }
             if (IsAlive(row[0]))
             {
-                if (!force && !shutdown && Environment.OSVersion.Platform == PlatformID.Unix)
-                {
-                    Process.Start("kill", "-TERM " + row[0]).WaitForExit();
-                    for (int wait = 0; wait < 40 && IsAlive(row[0]); wait++)
-                        System.Threading.Thread.Sleep(250);
-                }
-                if (IsAlive(row[0]))
-                    Process.GetProcessById(Convert.ToInt32(row[0])).Kill();
-                for (int wait = 0; wait < 40 && IsAlive(row[0]); wait++)
-                    System.Threading.Thread.Sleep(250);
+                Process.GetProcessById(Convert.ToInt32(row[0])).Kill();
+                WaitUntilGone(row[0]);
             }
             if (clearPid)
                 db.UpdateDataDefault(StringTable.Get(1795911045), StringTable.Get(1795904169), StringTable.Get(1795915097), StringTable.Get(1795911140), serverId);
