@@ -27,7 +27,13 @@ internal sealed class ProcessMonitor {
 
     public void RunLoop() {
         while (!this.stopRequested) {
-            this.MonitorTasks();
+            try {
+                this.MonitorTasks();
+            } catch (Exception exception) {
+                // a process that ends while it is looked at (its /proc entry gone): look again
+                new Logger(this.logName).WriteEntry(exception.Message, string.Empty, string.Empty);
+                Thread.Sleep(5000);
+            }
         }
     }
 
