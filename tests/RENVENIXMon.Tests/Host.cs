@@ -103,15 +103,23 @@ public sealed class Host : IDisposable
         return path;
     }
 
-    // fakeTime: the service's clock starts at that UTC time (faketime), e.g. "2026-12-15 00:01:00"
+    // fakeTime: the service's clock starts at that UTC time (libfaketime), e.g. "2026-12-15 00:01:00"
     public Process Start(string config, string fakeTime = null)
     {
         string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RENVENIXMon.exe");
         string arguments = "--no-daemon -d:" + Dir + " -l:" + Path.Combine(Dir, Path.GetFileName(config) + ".lock") + " " + exe + " " + Path.GetFileName(config);
-        ProcessStartInfo info = new ProcessStartInfo(fakeTime == null ? "mono-service" : "faketime", fakeTime == null ? arguments : "-f \"@" + fakeTime + "\" mono-service " + arguments)
+        ProcessStartInfo info = new ProcessStartInfo("mono-service", arguments)
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
         };
+        if (fakeTime != null)
+        {
+            // preloaded without the faketime wrapper, whose semaphore names clash with those of killed runs;
+            // the monotonic clock is faked too, so that the sleeps libfaketime converts stay valid
+            info.EnvironmentVariables["LD_PRELOAD"] = Directory.GetDirectories("/usr/lib", "*-linux-gnu").Select(lib => Path.Combine(lib, "faketime", "libfaketime.so.1")).First(File.Exists);
+            info.EnvironmentVariables["FAKETIME"] = "@" + fakeTime;
+            info.EnvironmentVariables["FAKETIME_DONT_FAKE_MONOTONIC"] = "0";
+        }
         service = Process.Start(info);
         services.Add(service);
         service.OutputDataReceived += (sender, e) => { lock (Output) Output.AppendLine(e.Data); };

@@ -22,39 +22,46 @@ public sealed class SmtpSink
     {
         while (true)
         {
-            using (TcpClient client = listener.AcceptTcpClient())
-            using (StreamReader reader = new StreamReader(client.GetStream()))
-            using (StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+            try
             {
-                string mail = string.Empty, line;
-                writer.WriteLine("220 sink");
-                while ((line = reader.ReadLine()) != null)
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (StreamReader reader = new StreamReader(client.GetStream()))
+                using (StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
                 {
-                    string command = line.ToUpperInvariant();
-                    if (command.StartsWith("EHLO") || command.StartsWith("HELO") || command.StartsWith("MAIL"))
-                        writer.WriteLine("250 ok");
-                    else if (command.StartsWith("RCPT"))
+                    string mail = string.Empty, line;
+                    writer.WriteLine("220 sink");
+                    while ((line = reader.ReadLine()) != null)
                     {
-                        mail += line + "\n";
-                        writer.WriteLine("250 ok");
-                    }
-                    else if (command == "DATA")
-                    {
-                        writer.WriteLine("354 go on");
-                        while ((line = reader.ReadLine()) != null && line != ".")
+                        string command = line.ToUpperInvariant();
+                        if (command.StartsWith("EHLO") || command.StartsWith("HELO") || command.StartsWith("MAIL"))
+                            writer.WriteLine("250 ok");
+                        else if (command.StartsWith("RCPT"))
+                        {
                             mail += line + "\n";
-                        lock (Mails)
-                            Mails.Add(mail);
-                        writer.WriteLine("250 kept");
+                            writer.WriteLine("250 ok");
+                        }
+                        else if (command == "DATA")
+                        {
+                            writer.WriteLine("354 go on");
+                            while ((line = reader.ReadLine()) != null && line != ".")
+                                mail += line + "\n";
+                            lock (Mails)
+                                Mails.Add(mail);
+                            writer.WriteLine("250 kept");
+                        }
+                        else if (command == "QUIT")
+                        {
+                            writer.WriteLine("221 bye");
+                            break;
+                        }
+                        else
+                            writer.WriteLine("250 ok");
                     }
-                    else if (command == "QUIT")
-                    {
-                        writer.WriteLine("221 bye");
-                        break;
-                    }
-                    else
-                        writer.WriteLine("250 ok");
                 }
+            }
+            catch (IOException)
+            {
+                // the service was stopped in the middle of a mail
             }
         }
     }

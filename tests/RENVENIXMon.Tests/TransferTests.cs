@@ -100,10 +100,9 @@ public class TransferTests
             DatabaseConnector db = host.Connect();
             new JobDispatcher(1).CheckFileCurrent(ref db, 2, Path.Combine(host.Dir, "passive", "a.bin"), "x", source);
             new JobDispatcher(1).CheckFileCurrent(ref db, 3, Path.Combine(host.Dir, "active", "a.bin"), "x", source);
-            host.WaitFor(() => File.Exists(Path.Combine(host.Dir, "passive", "a.bin")) && File.Exists(Path.Combine(host.Dir, "active", "a.bin")), "not fetched through the relay");
+            host.WaitFor(() => host.Value("SELECT COUNT(*) FROM transfers WHERE kind=" + (int)JobDispatcher.JobKind.ftpDownload + " AND status=3") == "2", "not fetched through the relay");
             Assert.Equal("relayed content", File.ReadAllText(Path.Combine(host.Dir, "passive", "a.bin")));
             Assert.Equal("relayed content", File.ReadAllText(Path.Combine(host.Dir, "active", "a.bin")));
-            Assert.Equal("2", host.Value("SELECT COUNT(*) FROM transfers WHERE kind=" + (int)JobDispatcher.JobKind.ftpDownload + " AND status=3"));
 
             host.Sql("UPDATE machines SET apitoken='wrong' WHERE id=1");
             new JobDispatcher(1).CheckFileCurrent(ref db, 2, Path.Combine(host.Dir, "refused", "a.bin"), "x", source);

@@ -119,8 +119,8 @@ public class UpdateTests
             string folder = Updatable(host, id, null);
             File.WriteAllText(Path.Combine(folder, "update.sh"), "#!/bin/sh\necho update ran for $1\nsleep 3\n");
             host.Sql("UPDATE servers SET updateonstart=1, monitored=0 WHERE id=" + id);
-            host.Start(host.WriteConfig(new Dictionary<string, string> { { "synctimeout", null } }));
-            host.WaitForLog(StringTable.Get(1795883621));
+            host.Start(host.WriteConfig(new Dictionary<string, string> { { "synctimeout", null }, { "joblog", "true" } }));
+            host.WaitForLog(StringTable.Get(1795909886)); // the start-up pass, which does not update, is over
             host.Sql("UPDATE servers SET monitored=1 WHERE id=" + id);
 
             host.WaitFor(() => host.Server(id, "locked") == "1", "not held during its update");
