@@ -77,9 +77,19 @@ public sealed class ClientHandler
             {
                 answer = "error: " + ex.Message;
             }
+            string packed;
+            try
+            {
+                packed = Pack(answer, key, encryption, compression);
+            }
+            catch (Exception ex)
+            {
+                answer = "error: " + ex.Message;
+                packed = Pack(answer, key, encryption, compression);
+            }
             if (answer.StartsWith("error:"))
                 logger.WriteEntry(ref db, "TCP command from " + Client.Client.RemoteEndPoint + " refused: " + answer, string.Empty, string.Empty);
-            writer.WriteLine(Pack(answer, key, encryption, compression));
+            writer.WriteLine(packed);
         }
         db.Disconnect();
     }
@@ -91,10 +101,14 @@ public sealed class ClientHandler
         switch (command)
         {
             case "start":
+                if (logger.IsProcessRunning(arguments, ref db))
+                    return "error: " + StringTable.Get(1795896160);
                 done = logger.StartServer(Convert.ToInt32(arguments), ref error, ref db, StringTable.Get(1795914684));
                 break;
             case "stop":
                 done = logger.KillProcess(arguments, ref db, ref error, false, false, true, Logger.pending_action.nothing, false, false);
+                if (done)
+                    db.UpdateDataDefault(StringTable.Get(1795911045), "monitored", StringTable.Get(1795915097), StringTable.Get(1795911140), arguments);
                 break;
             case "restart":
                 done = logger.RestartProcess(arguments, ref db, ref error, true);
@@ -118,6 +132,13 @@ public sealed class ClientHandler
     // <machine> <priority> <sequence> <steps>: the sequence's number
     private int Queue(string[] words, ref DatabaseConnector db)
     {
+        string[] steps = words[3].Split(';');
+        foreach (string step in steps)
+        {
+            string[] parts = step.Split('|');
+            if (parts.Length != (parts[0] == "start" ? 2 : 3) || (parts[0] != "start" && parts[0] != "copy" && parts[0] != "workshop"))
+                throw new ArgumentException("unknown step " + step);
+        }
         JobDispatcher dispatcher = new JobDispatcher(Convert.ToInt32(SystemId));
         int machine = Convert.ToInt32(words[0]);
         dispatcher.RaisePriority(dispatcher.AdjustPriority(Convert.ToInt32(words[1])));
@@ -126,7 +147,7 @@ public sealed class ClientHandler
         else
             dispatcher.SetSequence(Convert.ToInt32(words[2]));
         int sequence = 0;
-        foreach (string step in words[3].Split(';'))
+        foreach (string step in steps)
         {
             string[] parts = step.Split('|');
             if (parts[0] == "start")

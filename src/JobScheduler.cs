@@ -59,6 +59,10 @@ public sealed class JobScheduler
 			{
 				logger.WriteEntry(ref db, StringTable.Get(1795910237) + state.ToString(), string.Empty, string.Empty);
 			}
+			if (state == Logger.ProcessState.updating)
+			{
+				continue;
+			}
 			string monitorFlag = row[1];
 			bool resetStartCount = true;
 			if (isActive && monitorFlag == StringTable.Get(1795914684))

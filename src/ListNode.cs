@@ -8,7 +8,7 @@ public sealed class ListNode
 }
 
 // HuffmanCodec's code for one byte value: its length in bits and the bits themselves.
-public sealed class bs
+public sealed class HuffmanCode
 {
     public int CodeLength;
     public long CodeBits;

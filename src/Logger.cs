@@ -105,7 +105,7 @@ public sealed class Logger
     public string CombinePath(string osFlag, string left, string right)
     {
         char separator = osFlag == StringTable.Get(1795914684) ? '/' : '\\';
-        return left.TrimEnd('/', '\\') + separator + right.TrimStart('/', '\\');
+        return (left.TrimEnd('/', '\\') + separator + right.TrimStart('/', '\\')).Replace(separator == '/' ? '\\' : '/', separator);
     }
     #endregion
 
@@ -403,26 +403,26 @@ public sealed class Logger
     public int GetPlayerCount(ref DatabaseConnector db, string serverId)
     {
         string[] row = (string[])db.CustomQueryMulti("SELECT ip, queryip, port, queryport, querytimeout, queryretries, queryparams, querytype FROM servers WHERE id=" + Convert.ToInt32(serverId));
-        AppConfig query = new AppConfig
-        {
-            Enabled = true,
-            Host = row[1] != string.Empty && row[1] != StringTable.Get(1795915097) ? row[1] : row[0],
-            GamePort = Convert.ToInt32(row[2]),
-            QueryPort = Convert.ToInt32(row[3]),
-            Timeout = Convert.ToInt32(row[4]),
-            Retries = Convert.ToInt32(row[5]),
-            QueryString = row[6],
-            QueryType = ReplaceTokens(row[7], ref db, serverId)
-        };
         try
         {
+            AppConfig query = new AppConfig
+            {
+                Enabled = true,
+                Host = row[1] != string.Empty && row[1] != StringTable.Get(1795915097) ? row[1] : row[0],
+                GamePort = Convert.ToInt32(row[2]),
+                QueryPort = Convert.ToInt32(row[3]),
+                Timeout = Convert.ToInt32(row[4]),
+                Retries = Convert.ToInt32(row[5]),
+                QueryString = row[6],
+                QueryType = ReplaceTokens(row[7], ref db, serverId)
+            };
             query.Query();
+            return query.Answered ? Convert.ToInt32(query.Players) : -1;
         }
         catch
         {
             return -1;
         }
-        return query.Answered ? Convert.ToInt32(query.Players) : -1;
     }
 
     // the notice of a server stopped for running more slots than its row allows: logged, and mailed to the owner
@@ -471,6 +471,7 @@ public sealed class Logger
             string path = ReplaceTokens(action.Trim(), ref db, serverId);
             try
             {
+                bool exists = Directory.Exists(path) || File.Exists(path);
                 if (Directory.Exists(path))
                 {
                     Directory.Delete(path, true);
@@ -480,7 +481,7 @@ public sealed class Logger
                 else if (File.Exists(path))
                     File.Delete(path);
                 folders += path + ";";
-                if (log)
+                if (log && exists)
                     WriteEntry(ref db, "Server " + serverId + ": removed " + path, serverId, string.Empty);
             }
             catch (Exception ex)

@@ -29,6 +29,8 @@ internal sealed class ProcessMonitor {
         while (!this.stopRequested) {
             try {
                 this.MonitorTasks();
+            } catch (ThreadAbortException) {
+                return;
             } catch (Exception exception) {
                 // a process that ends while it is looked at (its /proc entry gone): look again
                 new Logger(this.logName).WriteEntry(exception.Message, string.Empty, string.Empty);

@@ -30,12 +30,21 @@ public sealed class ResourceAgent
         {
             db.UpdateDataDefault(StringTable.Get(1795911045), "pendingagent", StringTable.Get(1795914684), StringTable.Get(1795911140), processId);
             if (messages.Count == 0 && !string.IsNullOrEmpty(fallbackMessage))
-                messages.Add(fallbackMessage);
+                messages.Add(logger.ReplaceTokens(fallbackMessage, ref db, processId));
             string[] row = (string[])db.CustomQueryMulti("SELECT ip, port, pendingaction FROM servers WHERE id=" + processId);
             db.Disconnect();
             for (int i = 0; i < messages.Count; i++)
             {
-                Send(row[0], Convert.ToInt32(row[1]), messages[i]);
+                try
+                {
+                    Send(row[0], Convert.ToInt32(row[1]), messages[i]);
+                }
+                catch (Exception ex)
+                {
+                    db.Reconnect();
+                    logger.WriteEntry(ref db, "Warning to server " + processId + " not sent: " + ex.Message, processId, string.Empty);
+                    db.Disconnect();
+                }
                 long left = startTicks - logger.GetTimestamp();
                 if (left > 0)
                     Thread.Sleep((int)Math.Min(left * 1000 / (messages.Count - i), int.MaxValue));
@@ -52,7 +61,7 @@ public sealed class ResourceAgent
         }
         finally
         {
-            if (error != string.Empty)
+            if (!string.IsNullOrEmpty(error))
                 logger.WriteEntry("Pending action of server " + processId + " failed: " + error, processId, string.Empty);
             db.Reconnect();
             db.UpdateDataDefault(StringTable.Get(1795911045), "pendingagent", StringTable.Get(1795915097), StringTable.Get(1795911140), processId);

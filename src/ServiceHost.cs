@@ -216,7 +216,7 @@ public sealed class ServiceHost : System.ServiceProcess.ServiceBase
             }
             else if (strID == StringTable.Get(1795890008))
             {
-                String to = tr.ReadLine().Trim(new char[] { '0' });
+                String to = tr.ReadLine().TrimStart(new char[] { '0' });
                 if (to == StringTable.Get(1795890434))
                     intSyncTimeout = 30000;
                 else if (to == StringTable.Get(1795890443))
@@ -611,7 +611,7 @@ public sealed class ServiceHost : System.ServiceProcess.ServiceBase
             if (thTCP != null)
                 thTCP.Abort();
         }
-        if (bTimerResolution)
+        if (bTimerResolution && !blnIsUnixlike)
         {
             TimerResolution resolution = new TimerResolution();
             resolution.EndTimerResolution();
@@ -763,6 +763,7 @@ public sealed class ServiceHost : System.ServiceProcess.ServiceBase
                     conn.Reconnect();
                 TaskRunner runner = new TaskRunner(strLogPath);
                 runner.RunTasks(ref conn, bTCP, strSysID);
+                new JobScheduler(strLogPath).SyncConfigFiles(ref conn);
             }
             catch (Exception ex)
             {

@@ -6,12 +6,12 @@ public sealed class HuffmanCodec
 	public HuffmanCodec()
 	{
 		this.root = new ListNode();
-		this.codes = new bs[256];
+		this.codes = new HuffmanCode[256];
 		this.leaves = new ListNode[256];
 		this.branches = new ListNode[256];
 		for (int i = 0; i < 256; i++)
 		{
-			this.codes[i] = new bs();
+			this.codes[i] = new HuffmanCode();
 			this.leaves[i] = new ListNode();
 			this.branches[i] = new ListNode();
 		}
@@ -237,7 +237,7 @@ public sealed class HuffmanCodec
 
 	private ListNode root;
 
-	private bs[] codes;
+	private HuffmanCode[] codes;
 
 	private ListNode[] leaves;
 

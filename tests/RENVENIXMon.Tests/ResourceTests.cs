@@ -102,9 +102,11 @@ public class ResourceTests
     {
         using (Host host = new Host("sqlite"))
         {
-            host.Start(host.WriteConfig(new Dictionary<string, string> { { "timerresolution", "true" } }));
+            Process service = host.Start(host.WriteConfig(new Dictionary<string, string> { { "timerresolution", "true" } }));
             host.WaitForLog(StringTable.Get(1795883621));
             Assert.Contains(StringTable.Get(1795890840), host.Log());
+            host.Terminate();
+            Assert.Equal(0, service.ExitCode);
         }
     }
 }

@@ -38,17 +38,19 @@ public class ScheduleTests
     {
         using (Host host = new Host("sqlite"))
         {
+            string silent = host.AddServer("", ", waitempty, restartmaxplayers, timedrun, timedminutes, timedstop, startedat", ", 1, 5, 1, 1, 1, 0");
+            host.Sql("UPDATE servers SET queryport='', querymonitor=0 WHERE id=" + silent);
             string emptied = host.AddServer("-players 1", ", waitempty, restartmaxplayers", ", 1, 5");
             string full = host.AddServer("-players 3", ", waitempty, restartmaxplayers", ", 1, 2");
             string timed = host.AddServer("", ", timedrun, timedminutes, timedstop, startedat", ", 1, 1, 1, " + (Host.Timestamp(DateTime.UtcNow) - 120));
-            Process[] running = { host.Run(emptied), host.Run(full), host.Run(timed) };
+            Process[] running = { host.Run(emptied), host.Run(full), host.Run(timed), host.Run(silent) };
 
             host.Start(host.WriteConfig(plain));
             host.WaitFor(() => host.Server(emptied, "waitempty") == "0" && Host.Alive(host.Server(emptied, "pid")) && host.Server(emptied, "pid") != running[0].Id.ToString(), "not restarted once empty");
             host.WaitFor(() => running[2].HasExited && host.Server(timed, "monitored") == "0", "timed run not stopped");
             Assert.Contains(StringTable.Get(1795907306) + timed, host.Log());
             Assert.Equal("1", host.Server(full, "waitempty"));
-            Assert.False(running[1].HasExited);
+            Assert.False(running[1].HasExited || running[3].HasExited);
         }
     }
 
@@ -59,16 +61,24 @@ public class ScheduleTests
         {
             string warned = host.AddServer("-password pw");
             string expired = host.AddServer("", ", pendingaction, pendingtime, locked", ", 2, " + (Host.Timestamp(DateTime.UtcNow) - 10) + ", 1");
+            string refusing = host.AddServer("-password pw", ", rconuser, rconpassword, pendingmessage", ", 'admin', 'no', 'bye'");
+            string updated = host.AddServer("-password pw", ", rconuser, rconpassword, pendingmessage, updateexecutable", ", 'admin', 'pw', 'bye {name}', '/bin/true'");
             host.Sql("INSERT INTO warnings (warnid, message) VALUES (7, 'first {name}'), (7, 'second')");
             host.Start(host.WriteConfig(plain));
-            host.WaitFor(() => Host.Alive(host.Server(warned, "pid")), "not started");
-            string pid = host.Server(warned, "pid");
+            host.WaitFor(() => Host.Alive(host.Server(warned, "pid")) && Host.Alive(host.Server(refusing, "pid")) && Host.Alive(host.Server(updated, "pid")), "not started");
+            string pid = host.Server(warned, "pid"), refusingPid = host.Server(refusing, "pid");
+            host.Sql("UPDATE servers SET pendingaction=" + (int)Logger.pending_action.restart + ", pendingtime=" + (Host.Timestamp(DateTime.UtcNow) + 8) + " WHERE id=" + refusing);
+            host.Sql("UPDATE servers SET pendingaction=" + (int)Logger.pending_action.update + ", pendingtime=" + (Host.Timestamp(DateTime.UtcNow) + 4) + " WHERE id=" + updated);
+            host.WaitFor(() => host.Server(updated, "output").Contains("console: say bye server"), "fallback message not sent");
 
             host.Sql("UPDATE servers SET pendingwarn=1, pendingwarnid=7, rconuser='admin', rconpassword='pw', pendingaction=" + (int)Logger.pending_action.restart
                 + ", pendingtime=" + (Host.Timestamp(DateTime.UtcNow) + 8) + " WHERE id=" + warned);
             host.WaitFor(() => host.Server(warned, "output").Contains("console: say first server\nconsole: say second"), "warnings not sent in order");
             host.WaitFor(() => Host.Alive(host.Server(warned, "pid")) && host.Server(warned, "pid") != pid, "not restarted at its time");
             host.WaitFor(() => host.Server(warned, "pendingaction") == "0" && host.Server(warned, "pendingagent") == "0", "pending columns not cleared");
+            host.WaitFor(() => Host.Alive(host.Server(refusing, "pid")) && host.Server(refusing, "pid") != refusingPid, "not restarted after a refused warning");
+            Assert.Single(host.Log().Split('\n'), line => line.Contains("Warning to server " + refusing + " not sent: console login refused"));
+            Assert.DoesNotContain("Pending action of server " + updated + " failed", host.Log());
 
             Assert.Equal("0", host.Server(expired, "pendingaction"));
             Assert.Equal("0", host.Server(expired, "locked"));

@@ -157,21 +157,25 @@ public class ServerTests
             string folder = Path.GetDirectoryName(host.Server(id, "executable"));
             Directory.CreateDirectory(Path.Combine(folder, "demos"));
             File.WriteAllText(Path.Combine(folder, "cache.tmp"), "old");
-            File.WriteAllText(Path.Combine(folder, "update.sh"), "#!/bin/sh\necho updating $1\necho demo > demos/a.dem\n");
+            File.WriteAllText(Path.Combine(folder, "update.sh"), "#!/bin/sh\necho updating $1\necho demo > demos/a.dem\nsleep 3\n");
             Process.Start("chmod", "+x " + Path.Combine(folder, "update.sh")).WaitForExit();
             host.Sql("UPDATE servers SET updateexecutable='" + folder + "/update.sh', updatearguments='{name}', postupdatecommand='echo post command ran', runpostactions=1, postactions='"
-                + folder + "/cache.tmp', moveoutput=1, movefiles='" + folder + "/demos/*.dem', movefilesto='" + host.Dir + "/archive' WHERE id=" + id);
+                + folder + "/cache.tmp," + folder + "/none.tmp', moveoutput=1, movefiles='" + folder + "/demos/*.dem', movefilesto='" + host.Dir + "/archive' WHERE id=" + id);
 
             DatabaseConnector db = host.Connect();
             string message = string.Empty;
             ProcessRunner2 runner = new ProcessRunner2();
             Assert.True(runner.TryStart(id, true, ref db, ref message));
+            host.WaitFor(() => Host.Alive(host.Server(id, "updatepid")), "update not running");
+            new JobScheduler(host.Dir).ProcessEntries(ref db, false, "1", false, false, 0);
+            Assert.Equal("0", host.Server(id, "pid"));
             host.WaitFor(() => runner.IsDone, "update not done");
 
             string log = host.Server(id, "updatelog");
             Assert.Contains("updating", log);
             Assert.Contains("post command ran", log);
             Assert.False(File.Exists(Path.Combine(folder, "cache.tmp")));
+            Assert.DoesNotContain("removed " + folder + "/none.tmp", host.Log());
             Assert.True(File.Exists(Path.Combine(host.Dir, "archive", "a.dem")));
             host.WaitFor(() => Host.Alive(host.Server(id, "pid")), "not started after the update");
             Assert.Equal("0", host.Server(id, "updatepid"));

@@ -51,9 +51,11 @@ public class ServiceTests
     {
         using (Host host = new Host("sqlite"))
         {
-            host.Start(host.WriteConfig(plain));
+            host.Start(host.WriteConfig(new Dictionary<string, string> { { "synctimeout", "10" } }));
             host.WaitForLog(StringTable.Get(1795883621));
             host.Terminate();
+            Assert.Contains(StringTable.Get(1795890522) + "600000 ms", host.Log());
+            Assert.DoesNotContain("Thread was being aborted", host.Log());
             Assert.Contains(StringTable.Get(1795883752), host.Log());
             Assert.Equal("1", host.Value("SELECT COUNT(*) FROM logs WHERE message='" + StringTable.Get(1795883752) + "'"));
         }

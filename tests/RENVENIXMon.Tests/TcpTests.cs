@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
@@ -59,11 +60,16 @@ public class TcpTests
             Assert.Equal("ok", Send(port, "k3y", encryption, compression, "k3y start " + server));
             string pid = host.Server(server, "pid");
             Assert.True(Host.Alive(pid));
+            Assert.Equal("error: " + StringTable.Get(1795896160), Send(port, "k3y", encryption, compression, "k3y start " + server));
+            Assert.Equal(pid, host.Server(server, "pid"));
             Assert.Equal("ok running", Send(port, "k3y", encryption, compression, "k3y state " + server));
             Assert.Equal("ok", Send(port, "k3y", encryption, compression, "k3y restart " + server));
             Assert.NotEqual(pid, host.Server(server, "pid"));
             Assert.Equal("ok", Send(port, "k3y", encryption, compression, "k3y stop " + server));
             Assert.Equal("ok stopped", Send(port, "k3y", encryption, compression, "k3y state " + server));
+            Assert.Equal("0", host.Server(server, "monitored"));
+            Assert.StartsWith("error: unknown step", Send(port, "k3y", encryption, compression, "k3y queue 1 5 0 start|" + server + ";dance|x"));
+            Assert.Equal("0", host.Value("SELECT COUNT(*) FROM transfers"));
 
             string answer = Send(port, "k3y", encryption, compression, "k3y queue 1 12 0 copy|" + folder + "|" + host.Dir + "/cfg2;start|" + server);
             string sequence = answer.Substring(3);
@@ -89,6 +95,8 @@ public class TcpTests
             Assert.Equal("error: wrong key", Send(port, "k3y", true, true, "nope state 1"));
             Assert.Equal("error: unknown command", Send(port, "k3y", true, true, "k3y dance 1"));
             Assert.StartsWith("error: cannot read", Send(port, "k3y", true, true, "k3y describe /none.ini"));
+            File.WriteAllText(Path.Combine(host.Dir, "big.ini"), "[game]\n" + string.Concat(Enumerable.Range(0, 600).Select(i => "key" + i + "=" + Guid.NewGuid() + "\n")));
+            Assert.StartsWith("error:", Send(port, "k3y", true, true, "k3y describe " + Path.Combine(host.Dir, "big.ini")));
             host.WaitForLog("refused: error: wrong key");
             Assert.Equal("ok running", Send(port, "k3y", true, true, "k3y state " + server));
         }

@@ -75,12 +75,14 @@ public class TransferTests
             StartMachines(host, new Dictionary<string, string>(), new Dictionary<string, string>());
             host.Sql("INSERT INTO transfers (created, sequence, step, priority, kind, machineid, status, owner, data1, data2, data3) VALUES (0, 900, 0, 9, "
                 + (int)JobDispatcher.JobKind.uploadDirContents + ", 1, 0, 2, '" + folder + "', '" + host.Dir + "/copy', '1'), (0, 901, 0, 9, "
-                + (int)JobDispatcher.JobKind.uploadDirContents + ", 1, 0, 2, '" + host.Dir + "/none', '/x', '1')");
+                + (int)JobDispatcher.JobKind.uploadDirContents + ", 1, 0, 2, '" + host.Dir + "/none', '/x', '1'), (0, 902, 0, 9, "
+                + (int)JobDispatcher.JobKind.uploadDirContents + ", 1, 0, 3, '" + folder + "', 'C:\\srv\\tree', '0')");
 
             host.WaitFor(() => File.Exists(Path.Combine(host.Dir, "copy", "sub", "two.txt")) && File.Exists(Path.Combine(host.Dir, "copy", "one.txt")), "folder not copied");
             Assert.Equal("2", File.ReadAllText(Path.Combine(host.Dir, "copy", "sub", "two.txt")));
             Assert.Equal("3 ", Job(host, "900"));
             host.WaitFor(() => Job(host, "901") == "2 " + StringTable.Get(1795928075), "missing folder not failed");
+            host.WaitFor(() => host.Value("SELECT CAST(data1 AS TEXT) FROM transfers WHERE machineid=3 AND CAST(data1 AS TEXT) LIKE '%two.txt'") == "C:\\srv\\tree\\sub\\two.txt", "windows paths not queued");
         }
     }
 

@@ -130,4 +130,25 @@ public class UpdateTests
             Assert.Contains("update ran for ***", host.Server(id, "updatelog"));
         }
     }
+
+    [Fact]
+    public void The_update_pass_gives_config_files_the_rows_ports_back_and_restarts_their_server()
+    {
+        using (Host host = new Host("sqlite"))
+        {
+            string id = host.AddServer(), other = host.AddServer();
+            string file = Path.Combine(host.Dir, "server.ini"), same = Path.Combine(host.Dir, "same.ini");
+            File.WriteAllText(file, "[Server]\nPort=1\nQueryPort=2\n");
+            File.WriteAllText(same, "[Server]\nPort=5\nQueryPort=6\n");
+            string port = host.Server(id, "port");
+            host.Sql("INSERT INTO configfiles (id, path, port, queryport) VALUES (" + id + ", '" + file + "', '" + port + "', '" + port + "'), (" + other + ", '" + same + "', '5', '6')");
+            Process running = host.Run(id);
+            host.Start(host.WriteConfig(new Dictionary<string, string>()));
+            host.WaitForLog(StringTable.Get(1795904146), 120);
+            Assert.Equal("[Server]\nPort=" + port + "\nQueryPort=" + port + "\n", File.ReadAllText(file));
+            Assert.Equal("[Server]\nPort=1\nQueryPort=2\n", File.ReadAllText(file + ".bak"));
+            Assert.False(File.Exists(same + ".bak"));
+            host.WaitFor(() => running.HasExited && Host.Alive(host.Server(id, "pid")), "not started again");
+        }
+    }
 }
