@@ -1,13 +1,20 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 
 // The FTP relay other machines' ftpDownload jobs fetch this machine's files from (by their full
 // path). The password is the machine's api token hashed with its api user, then with the day
 // (Logger.GetInstanceId), as JobWorker builds it. Data connections: passive on PortStart..PortEnd,
-// or active (PORT); with throttle set, at most kbps per connection.
+// or active (PORT); with throttle set, at most kbps per connection. With ssl set, AUTH TLS (or
+// SSL) turns the control connection to TLS and PROT P the data connections, with the certificate
+// <logpath>/relay.pfx (PKCS#12, empty password); without a readable one AUTH gets 431. Clients
+// that do not ask stay plain.
 public sealed class RelayServer
 {
     public string ConnectionString;
@@ -24,6 +31,7 @@ public sealed class RelayServer
     private readonly string token;
     private TcpListener listener;
     private int nextPassivePort;
+    private X509Certificate2 certificate;
 
     public RelayServer(int port, string bind, string user, string token)
     {
@@ -35,6 +43,22 @@ public sealed class RelayServer
 
     public void Initialize()
     {
+        if (SslEnabled)
+        {
+            try
+            {
+                // Mono ends TLS with a close_notify only when its (not public) default settings say
+                // so; without it clients take a protected download as cut short
+                Type type = Type.GetType("Mono.Security.Interface.MonoTlsSettings, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+                object settings = type.GetProperty("DefaultSettings").GetValue(null);
+                type.GetProperty("SendCloseNotify", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, true);
+                certificate = new X509Certificate2(Path.Combine(LogPath, "relay.pfx"), string.Empty);
+            }
+            catch (Exception e)
+            {
+                Log("Relay: no TLS with " + Path.Combine(LogPath, "relay.pfx") + ": " + e.Message);
+            }
+        }
         listener = new TcpListener(bind, port);
         listener.Start();
         nextPassivePort = PortStart;
@@ -86,12 +110,22 @@ public sealed class RelayServer
         throw new IOException("no free passive port");
     }
 
+    // server side TLS over a connection
+    private SslStream Secure(Stream stream)
+    {
+        SslStream tls = new SslStream(stream);
+        tls.AuthenticateAsServer(certificate);
+        return tls;
+    }
+
     private void Serve(TcpClient client)
     {
         using (client)
-        using (StreamReader reader = new StreamReader(client.GetStream()))
-        using (StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
         {
+            StreamReader reader = new StreamReader(client.GetStream());
+            StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+            SslStream tls = null;
+            bool protect = false;
             bool loggedIn = false;
             TcpListener passive = null;
             IPEndPoint active = null;
@@ -118,6 +152,25 @@ public sealed class RelayServer
                     {
                         writer.WriteLine("221 Bye");
                         break;
+                    }
+                    else if (verb == "AUTH" && SslEnabled && tls == null)
+                    {
+                        if (certificate == null)
+                        {
+                            writer.WriteLine("431 No certificate");
+                            continue;
+                        }
+                        writer.WriteLine("234 Start TLS");
+                        tls = Secure(client.GetStream());
+                        reader = new StreamReader(tls);
+                        writer = new StreamWriter(tls) { AutoFlush = true, NewLine = "\r\n" };
+                    }
+                    else if (verb == "PBSZ" && tls != null)
+                        writer.WriteLine("200 PBSZ=0");
+                    else if (verb == "PROT" && tls != null)
+                    {
+                        protect = argument.ToUpperInvariant() == "P";
+                        writer.WriteLine("200 PROT " + (protect ? "P" : "C"));
                     }
                     else if (!loggedIn)
                         writer.WriteLine("530 Not logged in");
@@ -149,8 +202,13 @@ public sealed class RelayServer
                         if (passive == null)
                             data.Connect(active);
                         using (data)
+                        using (Stream stream = protect ? Secure(data.GetStream()) : data.GetStream())
                         using (FileStream file = File.OpenRead(argument))
-                            Send(file, data.GetStream());
+                        {
+                            Send(file, stream);
+                            if (protect)
+                                ((SslStream)stream).ShutdownAsync().GetAwaiter().GetResult();
+                        }
                         if (passive != null)
                             passive.Stop();
                         passive = null;
@@ -159,6 +217,10 @@ public sealed class RelayServer
                     else
                         writer.WriteLine("502 Not implemented");
                 }
+            }
+            catch (Exception e) when (e is AuthenticationException || e is IOException)
+            {
+                // a client that refuses the certificate or drops the connection ends only its own session
             }
             finally
             {

@@ -1,6 +1,6 @@
 #!/bin/sh
 # Builds the service, its stand-ins and the tests, then runs the tests under Mono.
-# Needs Debian's mono-complete, gcc, sqlite3, faketime, procps and a running MariaDB server (root by socket).
+# Needs Debian's mono-complete, gcc, sqlite3, faketime, procps, openssl and a running MariaDB server (root by socket).
 set -e
 cd "$(dirname "$0")/.."
 dotnet build tests/RENVENIXMon.Tests/RENVENIXMon.Tests.csproj -nologo -v q

@@ -175,4 +175,45 @@ public class TransferTests
             host.WaitFor(() => Job(host, "1") == "2 " + StringTable.Get(1795935966), "not failed as interrupted");
         }
     }
+
+    [Fact]
+    public void With_ssl_the_relay_speaks_tls_to_clients_that_ask_and_without_its_certificate_stays_plain()
+    {
+        using (Host host = new Host("sqlite"))
+        {
+            string source = Path.Combine(host.Dir, "a.bin"), copy = Path.Combine(host.Dir, "copy.bin"), pem = Path.Combine(host.Dir, "relay.pem");
+            byte[] content = new byte[70000];
+            new Random(5).NextBytes(content);
+            File.WriteAllBytes(source, content);
+            Directory.CreateDirectory(host.LogPath);
+            Host.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout " + pem + " -out " + pem + " -days 3650 -subj /CN=127.0.0.1", "");
+            Host.Run("openssl", "pkcs12 -export -in " + pem + " -out " + Path.Combine(host.LogPath, "relay.pfx") + " -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1", "");
+            int apiPort = 20900 + new Random().Next(800);
+            string config = host.WriteConfig(new Dictionary<string, string> { { "api", "true" }, { "ssl", "true" }, { "apiport", apiPort.ToString() }, { "apibind", "127.0.0.1" }, { "relayportstart", (apiPort + 1).ToString() }, { "relayportend", (apiPort + 5).ToString() } });
+            host.Start(config);
+            host.WaitForLog(StringTable.Get(1795883621));
+            PasswordHasher hasher = new PasswordHasher();
+            string user = host.Value("SELECT apiuser FROM machines WHERE id=1");
+            string arguments = "- " + apiPort + " " + user + " " + hasher.HashPassword(hasher.HashPassword(host.Value("SELECT apitoken FROM machines WHERE id=1"), user), new Logger(host.LogPath).GetInstanceId().ToString()) + " " + source + " " + copy;
+            // prints the answer to AUTH TLS; fetches with PROT P after 234, in plain after 431
+            string fetch = "import ftplib, ssl, sys\nport, user, password, source, target = sys.argv[1:]\n"
+                + "c = ssl.create_default_context(); c.check_hostname = False; c.verify_mode = ssl.CERT_NONE\n"
+                + "f = ftplib.FTP_TLS(context=c); f.connect('127.0.0.1', int(port))\n"
+                + "try:\n    print(f.auth()); f.login(user, password); f.prot_p()\n"
+                + "except ftplib.error_temp as e:\n    print(e); ftplib.FTP.login(f, user, password)\n"
+                + "f.retrbinary('RETR ' + source, open(target, 'wb').write); f.quit()\n";
+
+            Assert.StartsWith("234", Host.Run("python3", arguments, fetch));
+            Assert.Equal(content, File.ReadAllBytes(copy));
+
+            host.Terminate();
+            File.Delete(Path.Combine(host.LogPath, "relay.pfx"));
+            File.Delete(copy);
+            host.Start(config);
+            host.WaitFor(() => host.Log().Split(new[] { StringTable.Get(1795883621) }, StringSplitOptions.None).Length == 3, "not started again");
+            Assert.StartsWith("431", Host.Run("python3", arguments, fetch));
+            Assert.Equal(content, File.ReadAllBytes(copy));
+            Assert.Equal(2, host.Log().Split(new[] { "Relay: no TLS with " + Path.Combine(host.LogPath, "relay.pfx") }, StringSplitOptions.None).Length);
+        }
+    }
 }
