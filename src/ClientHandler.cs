@@ -154,10 +154,8 @@ public sealed class ClientHandler
                 sequence = dispatcher.StartServer(ref db, machine, parts[1]);
             else if (parts[0] == "copy")
                 sequence = dispatcher.CopyDirectory(ref db, machine, parts[1], parts[2]);
-            else if (parts[0] == "workshop")
-                sequence = dispatcher.RunWorkshopInstaller(ref db, machine, parts[1], parts[2]);
             else
-                throw new ArgumentException("unknown step " + parts[0]);
+                sequence = dispatcher.RunWorkshopInstaller(ref db, machine, parts[1], parts[2]);
         }
         return sequence;
     }

@@ -471,7 +471,7 @@ public sealed class Logger
             string path = ReplaceTokens(action.Trim(), ref db, serverId);
             try
             {
-                bool exists = Directory.Exists(path) || File.Exists(path);
+                bool removed = true;
                 if (Directory.Exists(path))
                 {
                     Directory.Delete(path, true);
@@ -480,8 +480,10 @@ public sealed class Logger
                 }
                 else if (File.Exists(path))
                     File.Delete(path);
+                else
+                    removed = false;
                 folders += path + ";";
-                if (log && exists)
+                if (log && removed)
                     WriteEntry(ref db, "Server " + serverId + ": removed " + path, serverId, string.Empty);
             }
             catch (Exception ex)
