@@ -89,7 +89,14 @@ public sealed class ClientHandler
             }
             if (answer.StartsWith("error:"))
                 logger.WriteEntry(ref db, "TCP command from " + Client.Client.RemoteEndPoint + " refused: " + answer, string.Empty, string.Empty);
-            writer.WriteLine(packed);
+            try
+            {
+                writer.WriteLine(packed);
+            }
+            catch (IOException)
+            {
+                // a client that hangs up before its answer ends only its own session
+            }
         }
         db.Disconnect();
     }

@@ -2,7 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Text;
 
-// Runs a server's post command (after its program ended) through the shell and keeps its output.
+// Runs a server's post command (after its program ended) through the shell and keeps its output;
+// its process is the server's updatepid while it runs.
 public sealed class ProcessRunner
 {
     public bool finished;
@@ -34,6 +35,7 @@ public sealed class ProcessRunner
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
+            db.UpdateDataDefault(StringTable.Get(1795911045), StringTable.Get(1795903894), process.Id.ToString(), StringTable.Get(1795911140), serverId);
             return true;
         }
         catch (Exception ex)

@@ -50,8 +50,8 @@ public sealed class RelayServer
                 // Mono ends TLS with a close_notify only when its (not public) default settings say
                 // so; without it clients take a protected download as cut short
                 Type type = Type.GetType("Mono.Security.Interface.MonoTlsSettings, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
-                object settings = type.GetProperty("DefaultSettings").GetValue(null);
-                type.GetProperty("SendCloseNotify", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, true);
+                if (type != null)
+                    type.GetProperty("SendCloseNotify", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(type.GetProperty("DefaultSettings").GetValue(null), true);
                 certificate = new X509Certificate2(Path.Combine(LogPath, "relay.pfx"), string.Empty);
             }
             catch (Exception e)

@@ -159,7 +159,7 @@ public class ServerTests
             File.WriteAllText(Path.Combine(folder, "cache.tmp"), "old");
             File.WriteAllText(Path.Combine(folder, "update.sh"), "#!/bin/sh\necho updating $1\necho demo > demos/a.dem\nsleep 3\n");
             Process.Start("chmod", "+x " + Path.Combine(folder, "update.sh")).WaitForExit();
-            host.Sql("UPDATE servers SET updateexecutable='" + folder + "/update.sh', updatearguments='{name}', postupdatecommand='echo post command ran', runpostactions=1, postactions='"
+            host.Sql("UPDATE servers SET updateexecutable='" + folder + "/update.sh', updatearguments='{name}', postupdatecommand='echo post command ran; sleep 3', runpostactions=1, postactions='"
                 + folder + "/cache.tmp," + folder + "/none.tmp', moveoutput=1, movefiles='" + folder + "/demos/*.dem', movefilesto='" + host.Dir + "/archive' WHERE id=" + id);
 
             DatabaseConnector db = host.Connect();
@@ -167,6 +167,10 @@ public class ServerTests
             ProcessRunner2 runner = new ProcessRunner2();
             Assert.True(runner.TryStart(id, true, ref db, ref message));
             host.WaitFor(() => Host.Alive(host.Server(id, "updatepid")), "update not running");
+            new JobScheduler(host.Dir).ProcessEntries(ref db, false, "1", false, false, 0);
+            Assert.Equal("0", host.Server(id, "pid"));
+            string updater = host.Server(id, "updatepid");
+            host.WaitFor(() => host.Server(id, "updatepid") != updater, "update program not ended");
             new JobScheduler(host.Dir).ProcessEntries(ref db, false, "1", false, false, 0);
             Assert.Equal("0", host.Server(id, "pid"));
             host.WaitFor(() => runner.IsDone, "update not done");

@@ -86,7 +86,7 @@ public class TcpTests
     }
 
     [Fact]
-    public void A_wrong_key_an_unknown_command_and_an_unreadable_file_get_errors_and_the_service_goes_on()
+    public void A_wrong_key_an_unknown_command_an_unreadable_file_and_a_client_that_hangs_up_leave_the_service_going_on()
     {
         using (Host host = new Host("sqlite"))
         {
@@ -98,6 +98,12 @@ public class TcpTests
             File.WriteAllText(Path.Combine(host.Dir, "big.ini"), "[game]\n" + string.Concat(Enumerable.Range(0, 600).Select(i => "key" + i + "=" + Guid.NewGuid() + "\n")));
             Assert.StartsWith("error:", Send(port, "k3y", true, true, "k3y describe " + Path.Combine(host.Dir, "big.ini")));
             host.WaitForLog("refused: error: wrong key");
+            using (TcpClient client = new TcpClient("127.0.0.1", port) { LingerState = new LingerOption(true, 0) })
+            {
+                byte[] line = System.Text.Encoding.UTF8.GetBytes(ClientHandler.Pack("k3y state " + server, "k3y", true, true) + "\n");
+                client.GetStream().Write(line, 0, line.Length);
+            }
+            System.Threading.Thread.Sleep(1000);
             Assert.Equal("ok running", Send(port, "k3y", true, true, "k3y state " + server));
         }
     }
