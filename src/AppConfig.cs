@@ -28,6 +28,7 @@ public sealed class AppConfig
         List<byte> request = new List<byte> { 0xFF, 0xFF, 0xFF, 0xFF, 0x54 };
         request.AddRange(Encoding.ASCII.GetBytes(string.IsNullOrEmpty(QueryString) ? "Source Engine Query" : QueryString));
         request.Add(0);
+        int length = request.Count;
         using (UdpClient client = new UdpClient())
         {
             client.Connect(Host, QueryPort > 0 ? QueryPort : GamePort);
@@ -48,9 +49,11 @@ public sealed class AppConfig
                 }
                 if (answer.Length >= 9 && answer[4] == 0x41)
                 {
-                    // a challenge: ask again with it appended
+                    // a challenge: ask again with it in place of an earlier one; only the first costs no attempt
+                    if (request.Count == length)
+                        attempt--;
+                    request.RemoveRange(length, request.Count - length);
                     request.AddRange(new[] { answer[5], answer[6], answer[7], answer[8] });
-                    attempt--;
                     continue;
                 }
                 Answered = ReadInfo(answer);

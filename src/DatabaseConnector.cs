@@ -47,18 +47,21 @@ public sealed class DatabaseConnector {
                 try {
                     this.mysqlConnection = new mysqlClass(this.connectionString);
                 } catch {
+                    Settings.Default.failoverdb = false;
+                    throw;
                 }
                 Logger logger = new Logger(string.Empty);
                 logger.WriteEntry(StringTable.Get(1795945319) + exception.Message, string.Empty, string.Empty);
             } else {
-                throw exception;
+                throw;
             }
         }
         this.mysqlConnection.custom_query(StringTable.Get(1795945382));
     }
 
     private void AppendConnectionOptions() {
-        this.connectionString += StringTable.Get(1795945471);
+        if (!this.connectionString.Contains(StringTable.Get(1795945471)))
+            this.connectionString += StringTable.Get(1795945471);
         if (!this.connectionString.ToLower().Contains(StringTable.Get(1795945430))) {
             this.connectionString += StringTable.Get(1795945432);
         }
@@ -159,7 +162,7 @@ public sealed class DatabaseConnector {
             query = query + columns[index] + StringTable.Get(1795945078) + this.CheckStrings(values[index])?.ToString() + StringTable.Get(1795945085);
         }
         query = query.Substring(0, query.Length - 2);
-        query = query + StringTable.Get(1795945027) + whereColumn + StringTable.Get(1795945045) + whereValue;
+        query = query + StringTable.Get(1795945027) + whereColumn + StringTable.Get(1795945045) + "'" + this.CheckStrings(whereValue) + "'";
         this.CustomQuery(query);
     }
 

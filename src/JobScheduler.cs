@@ -84,7 +84,7 @@ public sealed class JobScheduler
 					QueryType = row[5],
 					QueryString = row[24]
 				};
-				query.QueryType = logger.ReplaceTokens(query.QueryType, ref db, entryId);
+				query.QueryString = logger.ReplaceTokens(query.QueryString, ref db, entryId);
 				overrideHost = row[6];
 				if (!string.IsNullOrEmpty(overrideHost) && overrideHost != StringTable.Get(1795915097))
 				{
@@ -101,11 +101,13 @@ public sealed class JobScheduler
 				{
 					logger.WriteEntry(ref db, StringTable.Get(1795910377) + entryId + StringTable.Get(1795910361), entryId, string.Empty);
 					db.UpdateDataDefault(StringTable.Get(1795911045), StringTable.Get(1795911063), StringTable.Get(1795915097), StringTable.Get(1795911140), entryId);
+					continue;
 				}
 				if (query.Host == string.Empty)
 				{
 					logger.WriteEntry(ref db, StringTable.Get(1795910377) + entryId + StringTable.Get(1795911149), entryId, string.Empty);
 					db.UpdateDataDefault(StringTable.Get(1795911045), StringTable.Get(1795911063), StringTable.Get(1795915097), StringTable.Get(1795911140), entryId);
+					continue;
 				}
 				try
 				{
@@ -365,6 +367,7 @@ public sealed class JobScheduler
 				Process process = Process.GetProcessById(Convert.ToInt32(db.GetDataBasic(StringTable.Get(1795911045), StringTable.Get(1795904169), StringTable.Get(1795911140), entryId)));
 				logger.WriteEntry(ref db, StringTable.Get(1795904191) + displayName, string.Empty, string.Empty);
 				process.Kill();
+				process.WaitForExit();
 			}
 			if (File.Exists(filePath))
 			{
@@ -388,11 +391,11 @@ public sealed class JobScheduler
 		bool inSection = false;
 		while ((line = textReader.ReadLine()) != null)
 		{
-			if (line == section)
+			if (line.StartsWith("["))
 			{
-				inSection = true;
+				inSection = line == section;
 			}
-			if (inSection && line.StartsWith(key))
+			if (inSection && line.StartsWith(key + "="))
 			{
 				textReader.Close();
 				return line.Substring(key.Length + 1, line.Length - key.Length - 1);
@@ -489,7 +492,7 @@ public sealed class JobScheduler
 	{
 		Logger logger = new Logger(configPath);
 		string error = string.Empty;
-		int minute = DateTime.Now.Minute;
+		int minute = DateTime.UtcNow.Minute;
 		int hour = DateTime.UtcNow.Hour;
 		int slot = 0;
 		if (minute >= 0 && minute < 10)

@@ -132,7 +132,8 @@ public sealed class Logger
             return false;
         try
         {
-            return !Process.GetProcessById(id).HasExited;
+            using (Process process = Process.GetProcessById(id))
+                return !process.HasExited;
         }
         catch
         {
@@ -413,8 +414,8 @@ public sealed class Logger
                 QueryPort = Convert.ToInt32(row[3]),
                 Timeout = Convert.ToInt32(row[4]),
                 Retries = Convert.ToInt32(row[5]),
-                QueryString = row[6],
-                QueryType = ReplaceTokens(row[7], ref db, serverId)
+                QueryString = ReplaceTokens(row[6], ref db, serverId),
+                QueryType = row[7]
             };
             query.Query();
             return query.Answered ? Convert.ToInt32(query.Players) : -1;
@@ -430,7 +431,7 @@ public sealed class Logger
     {
         string notice = "Server " + serverId + (stopped ? " was stopped: " : ": ") + "it ran more than the " + slots + " slots it is allowed.";
         WriteEntry(ref db, notice, serverId, string.Empty);
-        MailOwner(ref db, serverId, "Server " + serverId + " stopped", notice);
+        MailOwner(ref db, serverId, "Server " + serverId + (stopped ? " stopped" : ": slot alert"), notice);
     }
 
     private void MailOwner(ref DatabaseConnector db, string serverId, string subject, string text)
@@ -543,10 +544,13 @@ public sealed class Logger
     // percent of all processors the process used over half a second
     public double GetCpuUsage(ref Process process)
     {
-        TimeSpan before = Process.GetProcessById(process.Id).TotalProcessorTime;
+        TimeSpan before, after;
+        using (Process current = Process.GetProcessById(process.Id))
+            before = current.TotalProcessorTime;
         DateTime start = DateTime.UtcNow;
         System.Threading.Thread.Sleep(500);
-        TimeSpan after = Process.GetProcessById(process.Id).TotalProcessorTime;
+        using (Process current = Process.GetProcessById(process.Id))
+            after = current.TotalProcessorTime;
         return (after - before).TotalMilliseconds / (DateTime.UtcNow - start).TotalMilliseconds / Environment.ProcessorCount * 100;
     }
 

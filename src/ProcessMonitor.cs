@@ -52,10 +52,13 @@ internal sealed class ProcessMonitor {
             if (this.debugMode) {
                 logger.WriteEntry(ref database, StringTable.Get(1795942895), string.Empty, string.Empty);
             }
-            foreach (object taskId in database.CustomQueryMulti(StringTable.Get(1795942858) + this.monitorId)) {
-                this.CleanupMatchingProcesses(ref database, taskId.ToString());
+            try {
+                foreach (object taskId in database.CustomQueryMulti(StringTable.Get(1795942858) + this.monitorId)) {
+                    this.CleanupMatchingProcesses(ref database, taskId.ToString());
+                }
+            } finally {
+                database.Disconnect();
             }
-            database.Disconnect();
             Thread.Sleep(5000);
         }
     }

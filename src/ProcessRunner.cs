@@ -29,7 +29,7 @@ public sealed class ProcessRunner
         process.OutputDataReceived += Collect;
         process.ErrorDataReceived += Collect;
         process.EnableRaisingEvents = true;
-        process.Exited += (sender, e) => { process.WaitForExit(); finished = true; };
+        process.Exited += (sender, e) => { process.WaitForExit(); process.Dispose(); finished = true; };
         try
         {
             process.Start();
@@ -41,6 +41,7 @@ public sealed class ProcessRunner
         catch (Exception ex)
         {
             error = ex.Message;
+            process.Dispose();
             finished = true;
             return false;
         }

@@ -430,7 +430,7 @@ public sealed class ServiceHost : System.ServiceProcess.ServiceBase
             }
 
             string[] apiKeys = (string[])conn.CustomQueryMulti(StringTable.Get(1795883370) + strSysID);
-            if (bAPI && string.IsNullOrEmpty(apiKeys[0]) || string.IsNullOrEmpty(apiKeys[1]))
+            if (bAPI && apiKeys.Length > 1 && (string.IsNullOrEmpty(apiKeys[0]) || string.IsNullOrEmpty(apiKeys[1])))
             {
                 PasswordHasher hasher = new PasswordHasher();
                 string apiUser = Path.GetRandomFileName();
@@ -784,11 +784,12 @@ public sealed class ServiceHost : System.ServiceProcess.ServiceBase
         double waitTime = 3600000;
         while (!bStopping)
         {
+            DatabaseConnector conn = null;
             try
             {
                 JobScheduler scheduler = new JobScheduler(strLogPath);
                 DateTime lastRun;
-                DatabaseConnector conn = new DatabaseConnector(strDBType, strDBConn);
+                conn = new DatabaseConnector(strDBType, strDBConn);
                 string disabled = conn.GetDataBasic(StringTable.Get(1795914709), StringTable.Get(1795914278), StringTable.Get(1795914293), StringTable.Get(1795885357));
                 if (!string.IsNullOrEmpty(disabled) && disabled == StringTable.Get(1795914684))
                 {
@@ -823,6 +824,11 @@ public sealed class ServiceHost : System.ServiceProcess.ServiceBase
             catch (Exception ex)
             {
                 log.WriteEntry(ex.Message + StringTable.Get(1795912079) + ex.StackTrace, string.Empty, string.Empty);
+            }
+            finally
+            {
+                if (conn != null)
+                    conn.Disconnect();
             }
             Thread.Sleep(Convert.ToInt32(waitTime));
         }
@@ -919,19 +925,24 @@ public sealed class ServiceHost : System.ServiceProcess.ServiceBase
     #region --> process resource monitoring
     private void threadResourceMonitor()
     {
+        DatabaseConnector conn = null;
         while (!bStopping)
         {
             try
             {
-                monitorResources();
+                monitorResources(ref conn);
             }
-            catch
+            catch (Exception ex) when (!(ex is ThreadAbortException))
             {
+                new Logger(strLogPath).WriteEntry(StringTable.Get(1795884787) + ex.Message + StringTable.Get(1795912079) + ex.StackTrace, string.Empty, string.Empty);
+                if (conn != null)
+                    conn.Disconnect();
+                Thread.Sleep(15000);
             }
         }
     }
 
-    private void monitorResources()
+    private void monitorResources(ref DatabaseConnector conn)
     {
         int interval = 15000;
         bool bRefresh = true;
@@ -950,7 +961,7 @@ public sealed class ServiceHost : System.ServiceProcess.ServiceBase
         ArrayList memAlerted = new ArrayList();
         Logger log = new Logger(strLogPath);
         Process process = new Process();
-        DatabaseConnector conn = new DatabaseConnector(strDBType, strDBConn);
+        conn = new DatabaseConnector(strDBType, strDBConn);
         if (Environment.OSVersion.Platform == PlatformID.Unix)
         {
             bUnix = true;
@@ -1004,6 +1015,7 @@ public sealed class ServiceHost : System.ServiceProcess.ServiceBase
                     int pid;
                     if (Int32.TryParse(conn.GetDataBasic(StringTable.Get(1795911045), StringTable.Get(1795904169), StringTable.Get(1795911140), procIDs[i].ToString()), out pid) && log.IsProcessRunning(procIDs[i].ToString(), ref conn))
                     {
+                        process.Dispose();
                         process = Process.GetProcessById(pid);
                         if (cpuWatch[i].ToString() == StringTable.Get(1795914684) && !bUnix)
                         {

@@ -20,18 +20,20 @@ public sealed class TripleDesCipher
 
     private ICryptoTransform Transform(bool encrypt)
     {
-        TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider { Key = key, Mode = CipherMode.ECB, Padding = PaddingMode.PKCS7 };
-        return encrypt ? des.CreateEncryptor() : des.CreateDecryptor();
+        using (TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider { Key = key, Mode = CipherMode.ECB, Padding = PaddingMode.PKCS7 })
+            return encrypt ? des.CreateEncryptor() : des.CreateDecryptor();
     }
 
     public byte[] Encrypt(byte[] plain)
     {
-        return Transform(true).TransformFinalBlock(plain, 0, plain.Length);
+        using (ICryptoTransform transform = Transform(true))
+            return transform.TransformFinalBlock(plain, 0, plain.Length);
     }
 
     public byte[] Decrypt(byte[] cipher)
     {
-        return Transform(false).TransformFinalBlock(cipher, 0, cipher.Length);
+        using (ICryptoTransform transform = Transform(false))
+            return transform.TransformFinalBlock(cipher, 0, cipher.Length);
     }
 
     public string EncryptToBase64(string text)

@@ -1,4 +1,6 @@
+using System;
 using System.Text;
+using RENVENIXMon.Properties;
 using Xunit;
 
 // The rules the database layer rests on, on both database types.
@@ -32,7 +34,25 @@ public class DatabaseTests
             db.UpdateMultiData("servers", new[] { "name", "startmessage" }, new[] { "it's", "C:\\games\\'x'" }, "id", id);
             Assert.Equal("it's", db.GetDataBasic("servers", "name", "id", id));
             Assert.Equal("C:\\games\\'x'", db.GetDataBasic("servers", "startmessage", "id", id));
+            db.UpdateMultiData("servers", new[] { "startmessage" }, new[] { "found by name" }, "name", "it's");
+            Assert.Equal("found by name", db.GetDataBasic("servers", "startmessage", "id", id));
             db.Disconnect();
+        }
+    }
+
+    [Fact]
+    public void A_failover_database_that_refuses_too_fails_the_connect_and_leaves_the_first_to_be_tried_again()
+    {
+        Settings.Default.dbconf2 = "Server=127.0.0.1;Port=2;User ID=renvenix;Password=renvenix";
+        try
+        {
+            Exception refused = Record.Exception(() => new DatabaseConnector("mysql", "Server=127.0.0.1;Port=1;User ID=renvenix;Password=renvenix"));
+            Assert.Contains("Unable to connect", refused.Message);
+            Assert.False(Settings.Default.failoverdb);
+        }
+        finally
+        {
+            Settings.Default.dbconf2 = string.Empty;
         }
     }
 

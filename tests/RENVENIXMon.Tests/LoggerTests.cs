@@ -1,5 +1,8 @@
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 // The rules the server monitor rests on: process state, kill flags and tokens.
@@ -71,6 +74,41 @@ public class LoggerTests
             Assert.Equal("/srv/game/run -ip 127.0.0.1:" + host.Server(id, "port") + " {other}",
                 new Logger(host.Dir).ReplaceTokens("{installpath}/run -ip {ip}:{port} {other}", ref db, id));
             db.Disconnect();
+        }
+    }
+
+    [Fact]
+    public void Player_counts_are_asked_with_the_rows_tokens_and_a_server_that_only_challenges_is_asked_once_more()
+    {
+        using (Host host = new Host("sqlite"))
+        using (UdpClient server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            int port = ((IPEndPoint)server.Client.LocalEndPoint).Port;
+            host.Sql("INSERT INTO servers (id, ip, port, queryport, querytimeout, queryparams) VALUES (7, '127.0.0.1', 1, " + port + ", 500, 'Source Engine Query {queryport}')");
+            System.Func<Task<int>> ask = () => Task.Run(() => { DatabaseConnector db = host.Connect(); return new Logger(host.Dir).GetPlayerCount(ref db, "7"); });
+            Task<int> count = ask();
+            IPEndPoint client = null;
+            byte[] request = server.Receive(ref client);
+            Assert.Equal("Source Engine Query " + port, System.Text.Encoding.ASCII.GetString(request, 5, request.Length - 6));
+            server.Send(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0x49, 17, 0, 0, 0, 0, 0, 0, 3, 10 }, 14, client);
+            Assert.Equal(3, count.Result);
+
+            count = ask();
+            server.Client.ReceiveTimeout = 3000;
+            int requests = 0;
+            try
+            {
+                for (; requests < 100; requests++)
+                {
+                    server.Receive(ref client);
+                    server.Send(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0x41, 1, 2, 3, (byte)requests }, 9, client);
+                }
+            }
+            catch (SocketException)
+            {
+            }
+            Assert.Equal(-1, count.Result);
+            Assert.Equal(2, requests);
         }
     }
 }

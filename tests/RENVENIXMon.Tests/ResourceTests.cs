@@ -40,6 +40,19 @@ public class ResourceTests
     }
 
     [Fact]
+    public void A_resource_monitor_error_is_logged_and_tried_again_after_a_pause()
+    {
+        using (Host host = new Host("sqlite"))
+        {
+            host.Sql("UPDATE settings SET value='x' WHERE name='resourceinterval'");
+            host.Start(host.WriteConfig(new Dictionary<string, string>()));
+            host.WaitForLog(StringTable.Get(1795884787));
+            System.Threading.Thread.Sleep(5000);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(host.Log(), StringTable.Get(1795884787)));
+        }
+    }
+
+    [Fact]
     public void Cpu_usage_is_the_share_of_the_processors_a_process_takes()
     {
         bool spin = true;

@@ -47,6 +47,21 @@ public class ServiceTests
     }
 
     [Fact]
+    public void Without_a_valid_apiport_or_a_machine_row_the_relay_stays_off_and_the_start_goes_on()
+    {
+        using (Host host = new Host("sqlite"))
+        {
+            host.Start(host.WriteConfig(new Dictionary<string, string> { { "api", "true" }, { "apiport", "x" } }));
+            host.WaitForLog(StringTable.Get(1795883621));
+            Assert.Contains(StringTable.Get(1795883302), host.Log());
+            Assert.Equal(string.Empty, host.Value("SELECT apitoken FROM machines WHERE id=1"));
+
+            host.Start(host.WriteConfig(new Dictionary<string, string> { { "sysid", "2" }, { "tcp", "true" }, { "tcpport", (19900 + new System.Random().Next(99)).ToString() }, { "api", "true" }, { "apiport", "2121" } }));
+            host.WaitForLog(StringTable.Get(1795883450));
+        }
+    }
+
+    [Fact]
     public void Sigterm_stops_the_service_and_logs_the_stop()
     {
         using (Host host = new Host("sqlite"))
