@@ -178,6 +178,8 @@ public sealed class RelayServer
                         writer.WriteLine("200 OK");
                     else if (verb == "PASV")
                     {
+                        if (passive != null)
+                            passive.Stop();
                         passive = OpenPassive(local);
                         int dataPort = ((IPEndPoint)passive.LocalEndpoint).Port;
                         writer.WriteLine("227 Entering Passive Mode (" + local.ToString().Replace('.', ',') + "," + (dataPort / 256) + "," + (dataPort % 256) + ")");
@@ -221,6 +223,11 @@ public sealed class RelayServer
             catch (Exception e) when (e is AuthenticationException || e is IOException)
             {
                 // a client that refuses the certificate or drops the connection ends only its own session
+            }
+            catch (Exception e)
+            {
+                // so does a command that fails: a malformed PORT, a RETR without PASV or PORT, a refused data connection
+                Log("Relay: " + e.Message);
             }
             finally
             {

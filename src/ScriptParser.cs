@@ -102,6 +102,7 @@ public sealed partial class ScriptParser
 			if (position == -1)
 			{
 				left = text;
+				right = string.Empty;
 			}
 			else
 			{
@@ -373,12 +374,12 @@ public sealed partial class ScriptParser
 			else
 			{
 				process.Start();
+				System.IO.StreamReader standardOutput = process.StandardOutput;
+				string remaining = standardOutput.ReadToEnd();
 				while (!process.HasExited)
 				{
 					System.Threading.Thread.Sleep(10);
 				}
-				System.IO.StreamReader standardOutput = process.StandardOutput;
-				string remaining = standardOutput.ReadToEnd();
 				standardOutput.Close();
 				int lineResult = 0;
 				while (remaining.Length > 2)
@@ -387,6 +388,7 @@ public sealed partial class ScriptParser
 					if (lineResult < 0)
 					{
 						result = lineResult;
+						process.Dispose();
 						return result;
 					}
 					int lineEnd = remaining.IndexOf(StringTable.Get(1795909419));
@@ -401,6 +403,7 @@ public sealed partial class ScriptParser
 				}
 				result = 0;
 			}
+			process.Dispose();
 			return result;
 		}
 

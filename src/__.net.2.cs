@@ -43,11 +43,11 @@ internal sealed class TaskRunner
 			{
 				'='
 			});
-			if (parts[0] == StringTable.Get(1795886034))
+			if (parts[0] == StringTable.Get(1795886034) && parts.Length > 1)
 			{
 				name = parts[1];
 			}
-			if (parts[0] == StringTable.Get(1795885606))
+			if (parts[0] == StringTable.Get(1795885606) && parts.Length > 1)
 			{
 				version = parts[1];
 			}
@@ -332,11 +332,13 @@ internal sealed class TaskRunner
 				}
 				process.Start();
 				process.BeginOutputReadLine();
+				process.BeginErrorReadLine();
 				while (!process.HasExited)
 				{
 					System.Threading.Thread.Sleep(100);
 				}
 				process.WaitForExit();
+				process.Close();
 				output = TaskRunner.processOutput;
 				TaskRunner.processOutput = string.Empty;
 				if (!string.IsNullOrEmpty(output))
@@ -433,10 +435,10 @@ internal sealed class TaskRunner
 			value = elementValues[index].ToString();
 		}
 		index = elementNames.IndexOf(StringTable.Get(1795944634));
-		if (elementValues[index].ToString() == StringTable.Get(1795944588))
+		if (index > -1 && elementValues[index].ToString() == StringTable.Get(1795944588))
 		{
 			index = elementNames.IndexOf(StringTable.Get(1795944595));
-			if (elementValues[index].ToString() == StringTable.Get(1795944588))
+			if (index < 0 || elementValues[index].ToString() == StringTable.Get(1795944588))
 			{
 				this.cacheNames.Add(name);
 				this.cacheResults.Add(true);

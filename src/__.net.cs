@@ -188,12 +188,12 @@ public sealed class HuffmanCodec
 				node.symbol
 			});
 		}
-		return System.Text.Encoding.UTF8.GetBytes(decoded);
+		return System.Text.Encoding.GetEncoding(28591).GetBytes(decoded);
 	}
 
 	public byte[] Encode(byte[] data)
 	{
-		byte[] bits = new byte[20000];
+		byte[] bits = new byte[data.Length * 4 + 1];
 		int bitCount = 0;
 		for (int i = 0; i < data.Length; i++)
 		{

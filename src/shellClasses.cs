@@ -91,7 +91,7 @@ public sealed class ProcessRunner2 {
     }
 
     public void RunProcess() {
-        int applicationJobsid = Convert.ToInt16(jobId);
+        int applicationJobsid = Convert.ToInt32(jobId);
         string command = postCommand;
         bool restart = autoRestart;
         int processID = 0;
@@ -173,12 +173,12 @@ public sealed class ProcessRunner2 {
 
     private void mysqllog(object sendingProcess, DataReceivedEventArgs outLine) {
         if (outLine.Data == null) { return; }
-        Output = Output + applyTaboo(outLine.Data) + StringTable.Get(1795909419);
+        lock (this) { Output = Output + applyTaboo(outLine.Data) + StringTable.Get(1795909419); }
     }
 
     private void mysqlerr(object sendingProcess, DataReceivedEventArgs outLine) {
         if (outLine.Data == null) { return; }
-        Output = Output + StringTable.Get(1795942832) + applyTaboo(outLine.Data) + StringTable.Get(1795909419);
+        lock (this) { Output = Output + StringTable.Get(1795942832) + applyTaboo(outLine.Data) + StringTable.Get(1795909419); }
     }
 }
 
@@ -220,13 +220,13 @@ public sealed class JobWorker {
                     logger.WriteEntry(ref trasfersql, StringTable.Get(1795936252), string.Empty, string.Empty);
                 }
                 trasfersql.Disconnect();
-                jobLoop();
+                jobLoop(ref trasfersql);
             } catch (Exception ex) {
                 try {
                     if (trasfersql != null) { trasfersql.Disconnect(); }
                 } catch { }
 
-                if (!ex.GetType().IsAssignableFrom(typeof(ThreadAbortException))) {
+                if (!(ex is ThreadAbortException)) {
                     logger.WriteEntry(StringTable.Get(1795935749) + ex.Message + ex.StackTrace, string.Empty, string.Empty);
 
                     if (!string.IsNullOrEmpty(currentJobId)) {
@@ -241,8 +241,8 @@ public sealed class JobWorker {
         }
     }
 
-    private void jobLoop() {
-        DatabaseConnector trasfersql = new DatabaseConnector(cssql, cnsql);
+    private void jobLoop(ref DatabaseConnector trasfersql) {
+        trasfersql = new DatabaseConnector(cssql, cnsql);
         Logger logger = new Logger(string.Empty);
         int rowWidth = 8;
         int wakeCount = 0;
@@ -339,9 +339,10 @@ public sealed class JobWorker {
                                 string withpath = logger.CombinePath(bid, fileHash, file.Substring(filePath.Length + 1));
                                 SHA256 sha256Hash = SHA256.Create();
                                 string hash = null;
-                                using (FileStream stream = File.Open(file, FileMode.Open)) {
+                                using (FileStream stream = File.OpenRead(file)) {
                                     hash = Convert.ToBase64String(sha256Hash.ComputeHash(stream));
                                 }
+                                sha256Hash.Dispose();
                                 dispatcher.CheckFileCurrent(ref trasfersql, Convert.ToInt32(rs[i + 7]), withpath, hash, file);
                             }
                             updateRecord(ref trasfersql, rs[i], JobDispatcher.JobStatus.Completed, string.Empty);
@@ -583,6 +584,7 @@ public sealed class JobWorker {
         conResult = proc.StandardOutput.ReadToEnd();
         proc.WaitForExit();
         tmt = proc.ExitCode;
+        proc.Dispose();
         return true;
     }
 

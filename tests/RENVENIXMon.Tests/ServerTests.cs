@@ -154,6 +154,8 @@ public class ServerTests
         {
             RENVENIXMon.Properties.Settings.Default.logconf = host.Dir;
             string id = host.AddServer();
+            host.Sql("UPDATE servers SET id=40000 WHERE id=" + id);
+            id = "40000";
             string folder = Path.GetDirectoryName(host.Server(id, "executable"));
             Directory.CreateDirectory(Path.Combine(folder, "demos"));
             File.WriteAllText(Path.Combine(folder, "cache.tmp"), "old");

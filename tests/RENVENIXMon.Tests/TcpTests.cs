@@ -86,7 +86,7 @@ public class TcpTests
     }
 
     [Fact]
-    public void A_wrong_key_an_unknown_command_an_unreadable_file_and_a_client_that_hangs_up_leave_the_service_going_on()
+    public void A_wrong_key_an_unknown_command_an_unreadable_file_a_long_description_and_a_client_that_hangs_up_leave_the_service_going_on()
     {
         using (Host host = new Host("sqlite"))
         {
@@ -95,8 +95,8 @@ public class TcpTests
             Assert.Equal("error: wrong key", Send(port, "k3y", true, true, "nope state 1"));
             Assert.Equal("error: unknown command", Send(port, "k3y", true, true, "k3y dance 1"));
             Assert.StartsWith("error: cannot read", Send(port, "k3y", true, true, "k3y describe /none.ini"));
-            File.WriteAllText(Path.Combine(host.Dir, "big.ini"), "[game]\n" + string.Concat(Enumerable.Range(0, 600).Select(i => "key" + i + "=" + Guid.NewGuid() + "\n")));
-            Assert.StartsWith("error:", Send(port, "k3y", true, true, "k3y describe " + Path.Combine(host.Dir, "big.ini")));
+            File.WriteAllText(Path.Combine(host.Dir, "big.ini"), "[game]\n" + string.Concat(Enumerable.Range(0, 1500).Select(i => "key" + i + "=" + Guid.NewGuid() + "\n")));
+            Assert.StartsWith("ok big.ini 1 game <li><span>game</span><ul><li><code>key0=", Send(port, "k3y", true, true, "k3y describe " + Path.Combine(host.Dir, "big.ini")));
             host.WaitForLog("refused: error: wrong key");
             using (TcpClient client = new TcpClient("127.0.0.1", port) { LingerState = new LingerOption(true, 0) })
             {
@@ -128,7 +128,7 @@ public class TcpTests
     [Fact]
     public void Text_goes_through_the_huffman_codec_and_the_cipher_unchanged()
     {
-        foreach (string text in new[] { "k3y queue 1 9 0 copy|/srv/a b|/srv/c;start|12", "ok" + new string(' ', 40) + "[state]" })
+        foreach (string text in new[] { "k3y queue 1 9 0 copy|/srv/a b|/srv/c;start|12", "ok" + new string(' ', 40) + "[state]", "ok" + new string(' ', 40) + "café" })
             Assert.Equal(text, System.Text.Encoding.UTF8.GetString(new HuffmanCodec().Decode(new HuffmanCodec().Encode(System.Text.Encoding.UTF8.GetBytes(text)))));
         Assert.NotEqual(byte.MaxValue, new HuffmanCodec().Encode(System.Text.Encoding.UTF8.GetBytes("ok" + new string(' ', 40) + "[state]"))[0]);
         Assert.Equal("sécret", new TripleDesCipher("k3y").DecryptFromBase64(new TripleDesCipher("k3y").EncryptToBase64("sécret")));
@@ -144,6 +144,8 @@ public class TcpTests
         Assert.Equal(0, parser.ParseLine("section: top/low,top,section,Low,"));
         Assert.Equal(0, parser.ParseLine("parameters: 1"));
         Assert.Equal(0, parser.ParseLine("parameter: key,string,local,top/low,,,x=1,"));
+        Assert.Equal(0, parser.ParseLine("reference: no separator"));
+        Assert.Equal(string.Empty, parser.ReferencePath);
         Assert.Equal(1, parser.ParseLine("something else"));
         Assert.Equal(-1, parser.ParseLine("error: broken"));
         Assert.Equal("a,b", parser.Title);

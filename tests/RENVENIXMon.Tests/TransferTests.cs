@@ -194,7 +194,8 @@ public class TransferTests
             host.WaitForLog(StringTable.Get(1795883621));
             PasswordHasher hasher = new PasswordHasher();
             string user = host.Value("SELECT apiuser FROM machines WHERE id=1");
-            string arguments = "- " + apiPort + " " + user + " " + hasher.HashPassword(hasher.HashPassword(host.Value("SELECT apitoken FROM machines WHERE id=1"), user), new Logger(host.LogPath).GetInstanceId().ToString()) + " " + source + " " + copy;
+            string password = hasher.HashPassword(hasher.HashPassword(host.Value("SELECT apitoken FROM machines WHERE id=1"), user), new Logger(host.LogPath).GetInstanceId().ToString());
+            string arguments = "- " + apiPort + " " + user + " " + password + " " + source + " " + copy;
             // prints the answer to AUTH TLS; fetches with PROT P after 234, in plain after 431
             string fetch = "import ftplib, ssl, sys\nport, user, password, source, target = sys.argv[1:]\n"
                 + "c = ssl.create_default_context(); c.check_hostname = False; c.verify_mode = ssl.CERT_NONE\n"
@@ -211,6 +212,14 @@ public class TransferTests
             File.Delete(copy);
             host.Start(config);
             host.WaitFor(() => host.Log().Split(new[] { StringTable.Get(1795883621) }, StringSplitOptions.None).Length == 3, "not started again");
+            // a RETR without PASV or PORT ends only its own session
+            using (System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient("127.0.0.1", apiPort))
+            using (StreamReader reader = new StreamReader(client.GetStream()))
+            {
+                byte[] commands = System.Text.Encoding.ASCII.GetBytes("USER " + user + "\r\nPASS " + password + "\r\nRETR " + source + "\r\n");
+                client.GetStream().Write(commands, 0, commands.Length);
+                Assert.Contains("150 Sending", reader.ReadToEnd());
+            }
             Assert.StartsWith("431", Host.Run("python3", arguments, fetch));
             Assert.Equal(content, File.ReadAllBytes(copy));
             Assert.Equal(2, host.Log().Split(new[] { "Relay: no TLS with " + Path.Combine(host.LogPath, "relay.pfx") }, StringSplitOptions.None).Length);
