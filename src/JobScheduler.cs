@@ -794,9 +794,9 @@ public sealed class JobScheduler
 			}
 			ResourceAgent agent = new ResourceAgent
 			{
-				baseKey = db.connectionString,
-				basePath = db.databaseType,
-				processId = rows[i].ToString(),
+				connectionString = db.connectionString,
+				databaseType = db.databaseType,
+				serverId = rows[i].ToString(),
 				userName = rows[i + 2].ToString(),
 				startTicks = startTicks,
 				password = rows[i + 4].ToString(),

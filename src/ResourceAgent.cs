@@ -9,9 +9,9 @@ using System.Threading;
 // time, then carries out the action and clears the pending columns.
 public sealed class ResourceAgent
 {
-    public string baseKey;
-    public string basePath;
-    public string processId;
+    public string connectionString;
+    public string databaseType;
+    public string serverId;
     public string userName;
     public long startTicks;
     public string password;
@@ -23,15 +23,15 @@ public sealed class ResourceAgent
 
     public void RunSafely()
     {
-        DatabaseConnector db = new DatabaseConnector(basePath, baseKey);
+        DatabaseConnector db = new DatabaseConnector(databaseType, connectionString);
         Logger logger = new Logger(string.Empty);
         string error = string.Empty;
         try
         {
-            db.UpdateDataDefault(StringTable.Get(1795911045), "pendingagent", StringTable.Get(1795914684), StringTable.Get(1795911140), processId);
+            db.UpdateDataDefault(StringTable.Get(1795911045), "pendingagent", StringTable.Get(1795914684), StringTable.Get(1795911140), serverId);
             if (messages.Count == 0 && !string.IsNullOrEmpty(fallbackMessage))
-                messages.Add(logger.ReplaceTokens(fallbackMessage, ref db, processId));
-            string[] row = (string[])db.CustomQueryMulti("SELECT ip, port, pendingaction FROM servers WHERE id=" + processId);
+                messages.Add(logger.ReplaceTokens(fallbackMessage, ref db, serverId));
+            string[] row = (string[])db.CustomQueryMulti("SELECT ip, port, pendingaction FROM servers WHERE id=" + serverId);
             db.Disconnect();
             for (int i = 0; i < messages.Count; i++)
             {
@@ -42,7 +42,7 @@ public sealed class ResourceAgent
                 catch (Exception ex)
                 {
                     db.Reconnect();
-                    logger.WriteEntry(ref db, "Warning to server " + processId + " not sent: " + ex.Message, processId, string.Empty);
+                    logger.WriteEntry(ref db, "Warning to server " + serverId + " not sent: " + ex.Message, serverId, string.Empty);
                     db.Disconnect();
                 }
                 long left = startTicks - logger.GetTimestamp();
@@ -52,7 +52,7 @@ public sealed class ResourceAgent
             while (logger.GetTimestamp() < startTicks)
                 Thread.Sleep(500);
             db.Reconnect();
-            db.UpdateMultiData(StringTable.Get(1795911045), new string[] { "pendingaction", "pendingtime" }, new string[] { StringTable.Get(1795915097), StringTable.Get(1795915097) }, StringTable.Get(1795911140), processId);
+            db.UpdateMultiData(StringTable.Get(1795911045), new string[] { "pendingaction", "pendingtime" }, new string[] { StringTable.Get(1795915097), StringTable.Get(1795915097) }, StringTable.Get(1795911140), serverId);
             Carry((Logger.pending_action)Convert.ToInt32(row[2]), ref db, logger, ref error);
         }
         catch (Exception ex)
@@ -62,26 +62,26 @@ public sealed class ResourceAgent
         finally
         {
             if (!string.IsNullOrEmpty(error))
-                logger.WriteEntry("Pending action of server " + processId + " failed: " + error, processId, string.Empty);
+                logger.WriteEntry("Pending action of server " + serverId + " failed: " + error, serverId, string.Empty);
             db.Reconnect();
-            db.UpdateDataDefault(StringTable.Get(1795911045), "pendingagent", StringTable.Get(1795915097), StringTable.Get(1795911140), processId);
+            db.UpdateDataDefault(StringTable.Get(1795911045), "pendingagent", StringTable.Get(1795915097), StringTable.Get(1795911140), serverId);
             db.Disconnect();
         }
     }
 
     private void Carry(Logger.pending_action action, ref DatabaseConnector db, Logger logger, ref string error)
     {
-        logger.WriteEntry(ref db, "Carrying out the pending " + action + " of server " + processId + ".", processId, string.Empty);
+        logger.WriteEntry(ref db, "Carrying out the pending " + action + " of server " + serverId + ".", serverId, string.Empty);
         if (action == Logger.pending_action.restart)
         {
-            logger.RestartProcess(processId, ref db, ref error, true);
+            logger.RestartProcess(serverId, ref db, ref error, true);
             return;
         }
-        logger.KillProcess(processId, ref db, ref error, false, false, true, Logger.pending_action.nothing, false, false);
+        logger.KillProcess(serverId, ref db, ref error, false, false, true, Logger.pending_action.nothing, false, false);
         if (action == Logger.pending_action.stop)
-            db.UpdateDataDefault(StringTable.Get(1795911045), "monitored", StringTable.Get(1795915097), StringTable.Get(1795911140), processId);
-        else if (action == Logger.pending_action.update && !new ProcessRunner2().TryStart(processId, true, ref db, ref error))
-            logger.WriteEntry(ref db, "Update of server " + processId + " not started: " + error, processId, string.Empty);
+            db.UpdateDataDefault(StringTable.Get(1795911045), "monitored", StringTable.Get(1795915097), StringTable.Get(1795911140), serverId);
+        else if (action == Logger.pending_action.update && !new ProcessRunner2().TryStart(serverId, true, ref db, ref error))
+            logger.WriteEntry(ref db, "Update of server " + serverId + " not started: " + error, serverId, string.Empty);
     }
 
     // one console session: "login <user> <password>", then "<section> <message>"; tries retryCount times
