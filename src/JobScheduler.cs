@@ -823,22 +823,22 @@ public sealed class JobScheduler
 	{
 		DateTime now = DateTime.Now;
 		string[] array = (string[])db.CustomQueryMulti(StringTable.Get(1795899928) + entryId);
-		string remote_path = array[0];
+		string userId = array[0];
 		string message_text = array[1];
-		string[] contact = (string[])db.CustomQueryMulti(StringTable.Get(1795899987) + remote_path);
-		string remote_path2 = contact[0];
-		string input = contact[1];
+		string[] contact = (string[])db.CustomQueryMulti(StringTable.Get(1795899987) + userId);
+		string email = contact[0];
+		string userName = contact[1];
 		Logger logger = new Logger(configPath);
 		message_text = logger.ReplaceTokens(message_text, ref db, entryId);
 		string body = db.GetDataBasic(StringTable.Get(1795914709), StringTable.Get(1795914278), StringTable.Get(1795914293), StringTable.Get(1795900037));
-		body = body.Replace(StringTable.Get(1795900048), input);
+		body = body.Replace(StringTable.Get(1795900048), userName);
 		body = body.Replace(StringTable.Get(1795904680), message_text);
 		body = body.Replace(StringTable.Get(1795900129), now.ToString());
 		string error_text = string.Empty;
 		ReportWriter writer = new ReportWriter(configPath);
 		try
 		{
-			writer.SendMail(ref db, remote_path2, string.Empty, StringTable.Get(1795900158) + now, body, ref error_text);
+			writer.SendMail(ref db, email, string.Empty, StringTable.Get(1795900158) + now, body, ref error_text);
 		}
 		catch (Exception ex)
 		{
