@@ -11,7 +11,7 @@ internal sealed class TaskRunner
 		this.basePath = basePath;
 	}
 
-	public void RunTasks(ref DatabaseConnector db, bool singleTask, string taskId)
+	public void RunTasks(ref DatabaseConnector db, bool useFilter, string filterId)
 	{
 		Logger logger = new Logger(this.basePath);
 		try
@@ -25,7 +25,7 @@ internal sealed class TaskRunner
 		}
 		try
 		{
-			this.ProcessTasks(ref db, singleTask, taskId);
+			this.ProcessTasks(ref db, useFilter, filterId);
 		}
 		catch (Exception ex2)
 		{
@@ -68,7 +68,7 @@ internal sealed class TaskRunner
 		return value.Replace("'", "''");
 	}
 
-	private void ProcessTasks(ref DatabaseConnector db, bool singleTask, string taskId)
+	private void ProcessTasks(ref DatabaseConnector db, bool useFilter, string filterId)
 	{
 		Logger logger = new Logger(this.basePath);
 		string text = string.Empty;
@@ -80,9 +80,9 @@ internal sealed class TaskRunner
 		string message = string.Empty;
 		bool firstCheck = true;
 		string[] tasks;
-		if (singleTask)
+		if (useFilter)
 		{
-			tasks = (string[])db.CustomQueryMulti(StringTable.Get(1795885745) + TaskRunner.EscapeSql(taskId) + StringTable.Get(1795885774));
+			tasks = (string[])db.CustomQueryMulti(StringTable.Get(1795885745) + TaskRunner.EscapeSql(filterId) + StringTable.Get(1795885774));
 		}
 		else
 		{
@@ -174,12 +174,12 @@ internal sealed class TaskRunner
 					if (registered)
 					{
 						string limitMode = settings[3];
-						int maxRuns = Convert.ToInt32(settings[4]);
-						int runs = logger.GetPlayerCount(ref db, task);
-						logger.WriteEntry(ref db, StringTable.Get(1795887010) + limitMode + StringTable.Get(1795886993) + maxRuns.ToString() + StringTable.Get(1795887093) + runs.ToString() + StringTable.Get(1795907989), task, string.Empty);
-						if (limitMode == StringTable.Get(1795915097) && maxRuns > 0 && (runs >= maxRuns || runs == -1))
+						int maxPlayers = Convert.ToInt32(settings[4]);
+						int players = logger.GetPlayerCount(ref db, task);
+						logger.WriteEntry(ref db, StringTable.Get(1795887010) + limitMode + StringTable.Get(1795886993) + maxPlayers.ToString() + StringTable.Get(1795887093) + players.ToString() + StringTable.Get(1795907989), task, string.Empty);
+						if (limitMode == StringTable.Get(1795915097) && maxPlayers > 0 && (players >= maxPlayers || players == -1))
 						{
-							if (runs == -1)
+							if (players == -1)
 							{
 								logger.WriteEntry(ref db, StringTable.Get(1795887057) + task + StringTable.Get(1795886651), task, string.Empty);
 							}
