@@ -409,6 +409,8 @@ public sealed class JobScheduler
 	{
 		int sectionIndex = content.IndexOf(section);
 		int valueIndex = content.IndexOf(oldValue, sectionIndex);
+		int sectionEnd = content.IndexOf("\n[", sectionIndex);
+		valueIndex = (sectionEnd < 0 || valueIndex < sectionEnd) ? valueIndex : -1;
 		string result = content.Substring(0, valueIndex);
 		result += newValue;
 		return result + content.Substring(valueIndex + oldValue.Length);

@@ -136,12 +136,13 @@ public class UpdateTests
     {
         using (Host host = new Host("sqlite"))
         {
-            string id = host.AddServer(), other = host.AddServer();
-            string file = Path.Combine(host.Dir, "server.ini"), same = Path.Combine(host.Dir, "same.ini");
+            string id = host.AddServer(), other = host.AddServer(), apart = host.AddServer();
+            string file = Path.Combine(host.Dir, "server.ini"), same = Path.Combine(host.Dir, "same.ini"), split = Path.Combine(host.Dir, "split.ini");
             File.WriteAllText(file, "[Server]\nPort=1\nQueryPort=2\n");
             File.WriteAllText(same, "[Server]\nPort=5\nQueryPort=6\n");
+            File.WriteAllText(split, "[Server]\nPort=7\n[Other]\nQueryPort=8\n");
             string port = host.Server(id, "port");
-            host.Sql("INSERT INTO configfiles (id, path, port, queryport) VALUES (" + id + ", '" + file + "', '" + port + "', '" + port + "'), (" + other + ", '" + same + "', '5', '6')");
+            host.Sql("INSERT INTO configfiles (id, path, port, queryport) VALUES (" + id + ", '" + file + "', '" + port + "', '" + port + "'), (" + other + ", '" + same + "', '5', '6'), (" + apart + ", '" + split + "', '7', '8')");
             Process running = host.Run(id);
             host.Start(host.WriteConfig(new Dictionary<string, string>()));
             host.WaitForLog(StringTable.Get(1795904146), 120);
@@ -149,6 +150,8 @@ public class UpdateTests
             Assert.Equal("[Server]\nPort=1\nQueryPort=2\n", File.ReadAllText(file + ".bak"));
             Assert.False(File.Exists(same + ".bak"));
             host.WaitFor(() => running.HasExited && Host.Alive(host.Server(id, "pid")), "not started again");
+            // a key that [Server] lacks is not looked for in another section
+            Assert.Equal("[Server]\nPort=7\n[Other]\nQueryPort=8\n", File.ReadAllText(split));
         }
     }
 }
