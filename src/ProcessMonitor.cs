@@ -249,7 +249,11 @@ internal sealed class ProcessMonitor {
         string[] parts;
         int index;
         if (Environment.OSVersion.Platform == PlatformID.Unix) {
-            parts = File.ReadAllText(string.Format(StringTable.Get(1795943554), processId)).Split(new char[1]);
+            try {
+                parts = File.ReadAllText(string.Format(StringTable.Get(1795943554), processId)).Split(new char[1]);
+            } catch (IOException) {
+                return info;
+            }
             info.ExecutablePath = parts[0].Trim();
             for (index = 1; index <= parts.GetUpperBound(0); index++) {
                 info.CommandLine = info.CommandLine + parts[index] + StringTable.Get(1795908679);

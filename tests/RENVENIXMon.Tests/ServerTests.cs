@@ -143,6 +143,10 @@ public class ServerTests
             host.WaitFor(() => host.Server(orphan, "pid") == left.Id.ToString(), "left running server not found");
             Assert.Contains(StringTable.Get(1795943897) + orphan, host.Log());
             host.WaitFor(() => Host.Alive(host.Server(launched, "pid")) && File.ReadAllText("/proc/" + host.Server(launched, "pid") + "/cmdline").Contains("-launched"), "launched server not recorded");
+            // a process that has ended by the time its details are read comes back without a path, and the search skips it
+            Process ended = Process.Start("true");
+            ended.WaitForExit();
+            Assert.Null(new ProcessMonitor().GetProcessDetails(ended.Id).ExecutablePath);
             left.Kill();
         }
     }
