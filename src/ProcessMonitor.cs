@@ -32,7 +32,7 @@ internal sealed class ProcessMonitor {
             } catch (ThreadAbortException) {
                 return;
             } catch (Exception exception) {
-                // a process that ends while it is looked at (its /proc entry gone): look again
+                // an error of a pass (the database gone, a bad row) is logged, and the loop goes on
                 new Logger(this.logName).WriteEntry(exception.Message, string.Empty, string.Empty);
                 Thread.Sleep(5000);
             }
